@@ -1,0 +1,7 @@
+namespace MelveVo.Plugin.Payments.SwishPayment.Domain;
+
+public enum CreateOrderMode
+{
+    BeforePayment = 0,
+    AfterPayment = 2
+}
