@@ -169,6 +169,11 @@ public static class SwishDefaults {
     /// </summary>
     public static int CallbackMaxBodyLength => 64 * 1024;
 
+    /// <summary>
+    /// How long to cache refund entries (minutes)
+    /// </summary>
+    public static int RefundCacheMinutes => 1440;
+
     #endregion
 
     #region Constants
@@ -187,6 +192,35 @@ public static class SwishDefaults {
     /// Certificate file name inside Certificates, format with env name
     /// </summary>
     public static string CertificateFileFormat => "MelveVoSwishPayment.{0}.pfx";
+
+    /// <summary>
+    /// File with intermediate certificates, beside the certificate file
+    /// </summary>
+    public static string IntermediatesFileName => "MelveVoSwishPayment.intermediates.pem";
+
+    /// <summary>
+    /// Request header that carries the callback identifier
+    /// </summary>
+    public static string CallbackHeaderName => "callbackIdentifier";
+
+    /// <summary>
+    /// Reason given when the customer cancels a payment request
+    /// </summary>
+    public static string CancelMessage => "cancelled by customer";
+
+    /// <summary>
+    /// Message page view
+    /// </summary>
+    public static string PaymentResultErrorViewPath => "PaymentResultError";
+
+    /// <summary>
+    /// Resource keys of the error messages
+    /// </summary>
+    public static string ErrorValidationMessage => "MelveVo.Plugin.Payments.SwishPayment.Error.Validation";
+
+    public static string ErrorRetryableFromTsMessage => "MelveVo.Plugin.Payments.SwishPayment.Error.Retryable";
+
+    public static string ErrorApiMessage => "MelveVo.Plugin.Payments.SwishPayment.Error.Api";
 
     /// <summary>
     /// Session token, checkout payment form

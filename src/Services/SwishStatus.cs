@@ -9,6 +9,8 @@ public static class SwishStatus
     public const string Declined = "DECLINED";
     public const string Error = "ERROR";
     public const string Cancelled = "CANCELLED";
+    public const string Expired = "EXPIRED";
+    public const string Unknown = "UNKNOWN";
     public const string UncertainErrorCode = "DS24";
 
     private const string ErrorResourcePrefix = "MelveVo.Plugin.Payments.SwishPayment.Error.Code.";
