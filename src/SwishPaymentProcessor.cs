@@ -194,7 +194,7 @@ public class SwishPaymentProcessor : BasePlugin, IPaymentMethod
         }
         catch (Exception ex)
         {
-            await _logger.ErrorAsync($"{SwishDefaults.SystemName}: HidePaymentMethodAsync failed, hiding to be safe: " + ex.Message, ex);
+            await _logger.ErrorAsync($"{PluginLog.SystemName}: HidePaymentMethodAsync failed, hiding to be safe: " + ex.Message, ex);
             return true;
         }
     }
@@ -296,7 +296,7 @@ public class SwishPaymentProcessor : BasePlugin, IPaymentMethod
     }
 
     public override string GetConfigurationPageUrl() =>
-        _webHelper.GetStoreLocation() + "Admin/SwishPayment/Configure";
+        _webHelper.GetStoreLocation() + "Admin/SwishPaymentSettings/Configure";
 
     public Type GetPublicViewComponent() => typeof(SwishPaymentViewComponent);
 
@@ -370,10 +370,10 @@ public class SwishPaymentProcessor : BasePlugin, IPaymentMethod
         }
         catch (Exception ex)
         {
-            await _logger.WarningAsync($"{SwishDefaults.SystemName}: ShoppingCartItem.PendingPayment cleanup failed: {ex.Message}", ex);
+            await _logger.WarningAsync($"{PluginLog.SystemName}: ShoppingCartItem.PendingPayment cleanup failed: {ex.Message}", ex);
         }
 
-        await _logger.WarningAsync($"{SwishDefaults.SystemName}: Certificate {SwishDefaults.CertificateFolder} was not removed by the uninstaller. Many shops require it to remain for historical Swish callback validation.");
+        await _logger.WarningAsync($"{PluginLog.SystemName}: Certificate {SwishDefaults.CertificateFolder} was not removed by the uninstaller. Many shops require it to remain for historical Swish callback validation.");
 
         await base.UninstallAsync();
     }

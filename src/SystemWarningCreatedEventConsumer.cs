@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Payments.SwishPayment.Contracts;
 using Nop.Services.Events;
 using Nop.Web.Areas.Admin.Models.Common;
 

@@ -24,40 +24,40 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
         [HttpPost]
         public async Task<IActionResult> StartPayment(string phoneNumber)
         {
-            if (!await CheckPermissionsAsync())
-                return ErrorJson("Swish.Warn.NotAllowed");
+            if (!await IsPaymentMethodEnabledAsync())
+                return ErrorJson(await GetResourceAsync("Swish.Warn.NotAllowed"));
 
-            var customer = await alr.GetCurrentCustomerAsync();
-            var store = await als.GetCurrentStoreAsync();
+            var customer = await _workContext.GetCurrentCustomerAsync();
+            var store = await _storeContext.GetCurrentStoreAsync();
 
-            var settings = await alf.LoadSettingsAsync(store.Id);
+            var settings = await _swishPaymentManager.LoadSettingsAsync(store.Id);
 
             if (settings.CreateOrderMode != CreateOrderMode.AfterPayment)
                 return RedirectJson(Url.RouteUrl("ShoppingCart"));
 
-            var cart = await alk.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+            var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
             if (!cart.Any())
                 return RedirectJson(Url.RouteUrl("ShoppingCart"));
 
-            var warnings = await alf.ValidateCheckoutAsync(customer, store);
+            var warnings = await _swishPaymentManager.ValidateCheckoutAsync(customer, store);
             if (warnings.Any())
                 return ErrorJson(warnings);
 
-            if (await alf.GetSekCurrencyAsync() == null)
+            if (await _swishPaymentManager.GetSekCurrencyAsync() == null)
                 return ErrorJson(await GetResourceAsync("Swish.Warn.NoSekCurrency"));
 
             // Resolve the optional number the shopper can override with.
             string payerAlias = null;
             if (settings.ShowPhoneNumberField && !string.IsNullOrWhiteSpace(phoneNumber))
             {
-                payerAlias = await alf.ResolvePayerAliasAsync(phoneNumber, customer);
+                payerAlias = await _swishPaymentManager.ResolvePayerAliasAsync(phoneNumber, customer);
                 if (payerAlias == null)
                     return ErrorJson(await GetResourceAsync("Swish.Warn.InvalidPhone"));
             }
 
             try
             {
-                var pending = await alf.GetPendingAsync(customer, store.Id);
+                var pending = await _swishPaymentManager.GetPendingAsync(customer, store.Id);
 
                 // A live pending payment (not failed) that has NOT been turned into an
                 // order yet may already be paid: confirm with Swish before starting a
@@ -65,12 +65,12 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 if (pending != null && pending.Mode == CreateOrderMode.AfterPayment
                     && SwishUuid.IsValid(pending.Id)
                     && !SwishStatus.IsFailure(pending.LastStatus)
-                    && await all.GetOrderByGuidAsync(pending.OrderGuid) == null)
+                    && await _orderService.GetOrderByGuidAsync(pending.OrderGuid) == null)
                 {
                     SwishPaymentRequest confirmed = null;
                     try
                     {
-                        confirmed = await alf.GetStatusAsync(pending, true);
+                        confirmed = await _swishPaymentManager.GetStatusAsync(pending, true);
                     }
                     catch (SwishException exc) when (exc.IsNotFound)
                     {
@@ -80,11 +80,11 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 
                     if (confirmed != null && SwishStatus.IsPaid(confirmed.Status))
                     {
-                        if (alw)
-                            await LogAsync($"StartPayment: request {pending.Id} for order {pending.OrderGuid} " +
+                        if (_showDebugInfo)
+                            await LogDetailedExceptionAsync($"StartPayment: request {pending.Id} for order {pending.OrderGuid} " +
                                 "is already PAID — redirecting to the confirmation page instead of starting a new payment.");
 
-                        return RedirectJson(PrepareUrl(customer.CustomerGuid, pending.OrderGuid));
+                        return RedirectJson(BuildReturnUrl(customer.CustomerGuid, pending.OrderGuid));
                     }
                 }
 
@@ -92,22 +92,22 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 
                 // EnsurePaymentRequestAsync reuses a pending request if one exists,
                 // otherwise creates a new one tagged with this customer's attempt.
-                var payment = await alf.EnsurePaymentRequestAsync(customer, store, orderGuid, null, payerAlias, false);
+                var payment = await _swishPaymentManager.EnsurePaymentRequestAsync(customer, store, orderGuid, null, payerAlias, false);
 
-                if (alw)
-                    await LogAsync($"StartPayment: customer={customer.Id} orderGuid={orderGuid} " +
+                if (_showDebugInfo)
+                    await LogDetailedExceptionAsync($"StartPayment: customer={customer.Id} orderGuid={orderGuid} " +
                         $"requestId={payment.Id} reused={(payment.IsECommerce ? "yes" : "no")}");
 
-                return RedirectJson(GetPayUrl(customer.CustomerGuid, orderGuid));
+                return RedirectJson(BuildPayUrl(customer.CustomerGuid, orderGuid));
             }
             catch (SwishException exc)
             {
-                await alu.ErrorAsync($"StartPayment failed for customer {customer.Id}: {exc.Message}", exc);
-                return ErrorJson(await DescribeFailureAsync(exc));
+                await _logger.ErrorAsync($"StartPayment failed for customer {customer.Id}: {exc.Message}", exc);
+                return ErrorJson(await ParseErrorMessageAsync(exc));
             }
             catch (Exception exc)
             {
-                await alu.ErrorAsync($"StartPayment failed for customer {customer.Id}: {exc.Message}", exc);
+                await _logger.ErrorAsync($"StartPayment failed for customer {customer.Id}: {exc.Message}", exc);
                 return ErrorJson(await GetResourceAsync("Swish.Warn.PaymentFailed"));
             }
         }
@@ -117,13 +117,13 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
         /// </summary>
         [HttpGet]
         public Task<IActionResult> Pay(Guid customerGuid, Guid orderGuid)
-            => ShowPaymentPageAsync(customerGuid, orderGuid, retry: false);
+            => StartAsync(customerGuid, orderGuid, retry: false);
 
         // POST sibling of Pay, routed by name: the pay page's retry.
         [HttpPost]
         [ActionName("Pay")]
         public Task<IActionResult> Retry(Guid customerGuid, Guid orderGuid)
-            => ShowPaymentPageAsync(customerGuid, orderGuid, retry: true);
+            => StartAsync(customerGuid, orderGuid, retry: true);
 
         /// <summary>
         /// JSON status endpoint polled by the pay page until the state changes.
@@ -132,37 +132,37 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
         /// </summary>
         public async Task<IActionResult> Status(Guid customerGuid, Guid orderGuid)
         {
-            Disable2fa();
+            SetNoCacheHeaders();
 
             // AJAX endpoint: returns 200 with an error status body rather than a bare 401.
             var model = new StatusModel { Status = SwishStatus.Error };
 
-            if (!await CheckPermissionsAsync())
+            if (!await IsPaymentMethodEnabledAsync())
                 return Json(model);
 
-            var customer = (await ResolveCustomerAsync(customerGuid)).Customer;
+            var customer = (await GetCustomerAsync(customerGuid)).Customer;
             if (customer == null)
             {
                 model.Message = string.Format(await GetResourceAsync("Swish.Warn.PaymentNotFound"), customerGuid);
                 return Json(model);
             }
 
-            var order = await all.GetOrderByGuidAsync(orderGuid);
+            var order = await _orderService.GetOrderByGuidAsync(orderGuid);
             if (order != null && (order.Deleted || order.CustomerId != customer.Id))
                 return Json(model);
 
-            var returnUrl = PrepareUrl(customerGuid, orderGuid);
+            var returnUrl = BuildReturnUrl(customerGuid, orderGuid);
 
             // Already paid.
-            if (IsPaymentCompleted(order))
+            if (IsTerminalPaid(order))
             {
                 model.Status = SwishStatus.Paid;
                 model.RedirectUrl = returnUrl;
                 return Json(model);
             }
 
-            var store = await als.GetCurrentStoreAsync();
-            var pending = await alf.GetPendingAsync(customer, order?.StoreId ?? store.Id);
+            var store = await _storeContext.GetCurrentStoreAsync();
+            var pending = await _swishPaymentManager.GetPendingAsync(customer, order?.StoreId ?? store.Id);
 
             if (pending == null || pending.OrderGuid != orderGuid)
             {
@@ -176,11 +176,11 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
             SwishPaymentRequest payment;
             try
             {
-                payment = await alf.GetStatusAsync(pending, false);
+                payment = await _swishPaymentManager.GetStatusAsync(pending, false);
             }
             catch (Exception exc)
             {
-                await LogAsync($"Payment status check failed for {orderGuid}: {exc.Message}");
+                await LogDetailedExceptionAsync($"Payment status check failed for {orderGuid}: {exc.Message}");
                 model.Status = SwishStatus.Normalize(pending.LastStatus ?? "PENDING");
                 return Json(model);
             }
@@ -194,10 +194,10 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
             {
                 if (order != null)
                 {
-                    try { await alf.CheckPaymentAsync(payment, order); }
+                    try { await _swishPaymentManager.CheckPaymentAsync(payment, order); }
                     catch (Exception exc)
                     {
-                        await alu.ErrorAsync($"Could not update order for payment {payment.Id}, order {order.Id}. {exc.Message}", exc);
+                        await _logger.ErrorAsync($"Could not update order for payment {payment.Id}, order {order.Id}. {exc.Message}", exc);
                     }
                 }
 
@@ -205,15 +205,15 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
             }
             else if (SwishStatus.IsFailure(status))
             {
-                model.Message = await DescribeFailureAsync(status, payment?.ErrorCode);
+                model.Message = await ResolveResultWarningAsync(status, payment?.ErrorCode);
                 model.Uncertain = SwishStatus.IsUncertain(payment?.ErrorCode);
 
                 if (order != null)
                 {
-                    try { await alf.CheckPaymentAsync(payment, order); }
+                    try { await _swishPaymentManager.CheckPaymentAsync(payment, order); }
                     catch (Exception exc)
                     {
-                        await LogAsync($"Could not update order for payment {payment?.Id}, order {order.Id}. {exc.Message}");
+                        await LogDetailedExceptionAsync($"Could not update order for payment {payment?.Id}, order {order.Id}. {exc.Message}");
                     }
                 }
             }

@@ -7,7 +7,6 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
-using Nop.Services.Attributes;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
@@ -36,27 +35,27 @@ public partial class SwishPaymentController : BasePaymentController
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> UsePhone(Guid customerGuid, Guid orderGuid, string phoneNumber)
     {
-        if (!await CheckFlowPermissionAsync())
-            return ErrorJson("Plugins.Payments.Swish.WrongFlow");
+        if (!await IsPaymentMethodEnabledAsync())
+            return ErrorJson(await GetResourceAsync("Plugins.Payments.Swish.WrongFlow"));
 
-        var customer = (await GetCustomerAndWorkingCurrencyAsync(customerGuid)).Item1;
+        var customer = (await GetCustomerAsync(customerGuid)).Item1;
         if (customer == null)
             return ErrorJson(string.Format(
                 await GetResourceAsync("Plugins.Payments.Swish.CustomerNotFound"), customerGuid));
 
-        var order = await all.GetOrderByGuidAsync(orderGuid);
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
         if (order != null && (order.Deleted || order.CustomerId != customer.Id))
             return ErrorJson(await GetResourceAsync("Plugins.Payments.Swish.InvoiceNotFound"));
 
         //order no longer pending — go straight to the "order complete" page
         if (order != null && order.PaymentStatus != PaymentStatus.Pending)
-            return Json(new { ok = true, redirectUrl = GetCompleteOrderUrl(customerGuid, orderGuid) });
+            return Json(new { ok = true, redirectUrl = BuildReturnUrl(customerGuid, orderGuid) });
 
-        var store = await als.GetCurrentStoreAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
 
         var storeId = order?.StoreId ?? store.Id;
-        var settings = await alf.LoadSettingsAsync(storeId);
-        var pending = await alf.GetPendingAsync(customer, storeId);
+        var settings = await _swishPaymentManager.LoadSettingsAsync(storeId);
+        var pending = await _swishPaymentManager.GetPendingAsync(customer, storeId);
 
         if (order == null)
         {
@@ -67,47 +66,47 @@ public partial class SwishPaymentController : BasePaymentController
         string? payerAlias = null;
         if (settings.ShowPhoneNumberField && !string.IsNullOrWhiteSpace(phoneNumber))
         {
-            payerAlias = await alf.ResolvePayerAliasAsync(phoneNumber, customer);
+            payerAlias = await _swishPaymentManager.ResolvePayerAliasAsync(phoneNumber, customer);
             if (payerAlias == null)
                 return ErrorJson(await GetResourceAsync("Plugins.Payments.Swish.InvalidPhoneNumber"));
         }
 
         if (order == null)
         {
-            var validationErrors = await alf.ValidateCheckoutAsync(customer, store);
+            var validationErrors = await _swishPaymentManager.ValidateCheckoutAsync(customer, store);
             if (validationErrors.Any())
                 return ErrorJson(validationErrors);
         }
 
         try
         {
-            pending = await alf.EnsurePaymentRequestAsync(customer, store, orderGuid, order, payerAlias, true);
+            pending = await _swishPaymentManager.EnsurePaymentRequestAsync(customer, store, orderGuid, order, payerAlias, true);
 
-            if (alw)
+            if (_showDebugInfo)
             {
-                await LogInfoAsync(
+                await LogDetailedExceptionAsync(
                     $"[Swish] usePhone | orderGuid={orderGuid} | pending={pending.Id} | ecommerce={(pending.IsECommerce ? "yes" : "no")} | lastStatus='{pending.LastStatus}");
             }
 
             //an instantly accepted payment goes straight to the "order complete" page
             var redirectUrl = SwishStatus.IsPaid(pending.LastStatus)
-                ? GetCompleteOrderUrl(customerGuid, orderGuid)
-                : GetOrWaitPaymentStatusUrl(customerGuid, orderGuid);
+                ? BuildReturnUrl(customerGuid, orderGuid)
+                : BuildPayUrl(customerGuid, orderGuid);
 
             return Json(new { ok = true, redirectUrl });
         }
         catch (SwishException ex)
         {
-            await alu.WarningAsync(
+            await _logger.WarningAsync(
                 $"[Swish] Swish payment failed for order {orderGuid}: {ex.Message}", ex);
 
-            var localized = await GetLocalizedErrorMessageAsync(ex);
+            var localized = await ParseErrorMessageAsync(ex);
 
             return ErrorJson(localized);
         }
         catch (Exception ex)
         {
-            await alu.ErrorAsync(
+            await _logger.ErrorAsync(
                 $"[Swish] Swish payment failed for order {orderGuid}: {ex.Message}", ex);
 
             return ErrorJson(await GetResourceAsync("Plugins.Payments.Swish.GeneralError"));
@@ -122,28 +121,28 @@ public partial class SwishPaymentController : BasePaymentController
     /// <returns>200 with a PNG image, or 404 when there is no scannable QR code to show</returns>
     public async Task<IActionResult> QrCode(Guid customerGuid, Guid orderGuid)
     {
-        CheckConfigOnly();
+        SetNoCacheHeaders();
 
-        if (!await CheckFlowPermissionAsync())
+        if (!await IsPaymentMethodEnabledAsync())
             return NotFound();
 
-        var customer = (await GetCustomerAndWorkingCurrencyAsync(customerGuid)).Item1;
+        var customer = (await GetCustomerAsync(customerGuid)).Item1;
         if (customer == null)
             return NotFound();
 
-        var order = await all.GetOrderByGuidAsync(orderGuid);
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
         if (order != null && (order.Deleted || order.CustomerId != customer.Id))
             return NotFound();
 
-        var store = await als.GetCurrentStoreAsync();
-        var pending = await alf.GetPendingAsync(customer, order?.StoreId ?? store.Id);
+        var store = await _storeContext.GetCurrentStoreAsync();
+        var pending = await _swishPaymentManager.GetPendingAsync(customer, order?.StoreId ?? store.Id);
         if (pending is not { OrderGuid: var pendingOrderGuid } || pendingOrderGuid != orderGuid ||
             string.IsNullOrWhiteSpace(pending.Token))
             return NotFound();
 
         try
         {
-            var image = await alf.GetQrCodeAsync(pending);
+            var image = await _swishPaymentManager.GetQrCodeAsync(pending);
             if (image == null || image.Length == 0)
                 return NotFound();
 
@@ -151,7 +150,7 @@ public partial class SwishPaymentController : BasePaymentController
         }
         catch (Exception ex)
         {
-            await alu.WarningAsync(
+            await _logger.WarningAsync(
                 $"[Swish] Could not fetch the Swish QR code for pending payment {pending.Id}: {ex.Message}", ex);
             return NotFound();
         }

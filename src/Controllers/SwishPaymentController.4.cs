@@ -15,7 +15,6 @@ using Nop.Services.Payments;
 using Nop.Services.Stores;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
-using Nop.Web.Framework.Mvc.Filters;
 
 namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 {
@@ -36,35 +35,35 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
         /// <returns>A task that represents the asynchronous operation, containing the <see cref="IActionResult"/>.</returns>
         public async Task<IActionResult> ReturnHandler(Guid customerGuid, Guid orderGuid)
         {
-            if (!await IsPaymentMethodActiveAsync())
+            if (!await IsPaymentMethodEnabledAsync())
                 throw new NopException("Swish module cannot be loaded");
 
             var store = await _storeContext.GetCurrentStoreAsync();
-            var (customer, differentCustomer) = await ResolveCustomerAsync(customerGuid);
+            var (customer, differentCustomer) = await GetCustomerAsync(customerGuid);
             if (customer == null)
             {
-                var message = await GetLocaleResourceAsync("Swish.Payment.Return.UnknownCustomer");
-                return await DisplayTerminalAsync(string.Format(message, customerGuid), null, null);
+                var message = await GetResourceAsync("Swish.Payment.Return.UnknownCustomer");
+                return await BuildErrorViewAsync(string.Format(message, customerGuid), null, null);
             }
 
-            if (_debugMode)
-                await TraceAsync($"return: customerGuid={customerGuid}, orderGuid={orderGuid}, differentCustomer={differentCustomer}");
+            if (_showDebugInfo)
+                await LogDetailedExceptionAsync($"return: customerGuid={customerGuid}, orderGuid={orderGuid}, differentCustomer={differentCustomer}");
 
             var order = await _orderService.GetOrderByGuidAsync(orderGuid);
             if (order != null && (order.Deleted || order.CustomerId != customer.Id))
                 return Challenge();
-            if (HaveOrder(order))
+            if (IsTerminalPaid(order))
             {
                 if (differentCustomer)
                 {
-                    var message = await GetLocaleResourceAsync("Swish.Payment.Return.PaidAnotherSession");
-                    return await DisplayTerminalAsync(string.Format(message, order.CustomOrderNumber), null, null);
+                    var message = await GetResourceAsync("Swish.Payment.Return.PaidAnotherSession");
+                    return await BuildErrorViewAsync(string.Format(message, order.CustomOrderNumber), null, null);
                 }
                 return RedirectToRoute("OrderDetails", new { orderId = order.Id });
             }
 
             var storeId = order?.StoreId ?? store.Id;
-            var pending = await _manager.GetPendingAsync(customer, storeId);
+            var pending = await _swishPaymentManager.GetPendingAsync(customer, storeId);
             if (pending == null || pending.OrderGuid != orderGuid)
             {
                 if (order != null && SwishUuid.IsValid(order.AuthorizationTransactionId))
@@ -82,25 +81,25 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 }
                 else if (order != null)
                 {
-                    return Redirect(GetOrderDetailsPageUrl(customerGuid, orderGuid));
+                    return Redirect(BuildPayUrl(customerGuid, orderGuid));
                 }
                 else
                 {
-                    var message = await GetLocaleResourceAsync("Swish.Payment.Return.NoPending");
+                    var message = await GetResourceAsync("Swish.Payment.Return.NoPending");
                     var targetUrl = Url.RouteUrl("Homepage");
-                    var details = await GetLocaleResourceAsync("Swish.Payment.Terminal.Details");
-                    return await DisplayTerminalAsync(message, targetUrl, details);
+                    var details = await GetResourceAsync("Swish.Payment.Terminal.Details");
+                    return await BuildErrorViewAsync(message, targetUrl, details);
                 }
             }
 
             SwishPaymentRequest payment;
             try
             {
-                payment = await _manager.GetStatusAsync(pending, refresh: true);
+                payment = await _swishPaymentManager.GetStatusAsync(pending, bypassThrottle: true);
                 for (var attempt = 0; payment != null && SwishStatus.IsCreated(payment.Status) && attempt < SwishDefaults.ReturnPollAttempts; attempt++)
                 {
                     await Task.Delay(SwishDefaults.ReturnPollDelayMs);
-                    payment = await _manager.GetStatusAsync(pending, refresh: true);
+                    payment = await _swishPaymentManager.GetStatusAsync(pending, bypassThrottle: true);
                 }
             }
             catch (SwishException ex)
@@ -108,37 +107,37 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 await _logger.ErrorAsync($"Swish return: could not query the status of {pending.Id}: {ex.Message}", ex);
                 if (differentCustomer)
                 {
-                    var message = await GetErrorTerminalMessageAsync(ex);
-                    return await DisplayTerminalAsync(message, null, null);
+                    var message = await ParseErrorMessageAsync(ex);
+                    return await BuildErrorViewAsync(message, null, null);
                 }
-                return Redirect(GetOrderDetailsPageUrl(customerGuid, orderGuid));
+                return Redirect(BuildPayUrl(customerGuid, orderGuid));
             }
 
             var status = SwishStatus.Normalize(payment?.Status);
-            if (_debugMode)
-                await TraceAsync($"return: payment={payment?.Id}, status={status}, order={order?.Id}");
+            if (_showDebugInfo)
+                await LogDetailedExceptionAsync($"return: payment={payment?.Id}, status={status}, order={order?.Id}");
 
             if (order != null)
             {
                 try
                 {
-                    await _manager.CheckPaymentAsync(payment, order);
+                    await _swishPaymentManager.CheckPaymentAsync(payment, order);
                 }
                 catch (Exception ex)
                 {
                     await _logger.ErrorAsync($"Swish return: order {payment?.Id} could not be settled for order {order.Id}: {ex.Message}", ex);
-                    var message = await GetLocaleResourceAsync("Swish.Payment.Return.NotSettled");
-                    var targetUrl = differentCustomer ? null : GetOrderDetailsPageUrl(order.Id);
-                    var details = await GetLocaleResourceAsync("Swish.Payment.Return.PendingSettlement.Details");
-                    return await DisplayTerminalAsync(message, targetUrl, details);
+                    var message = await GetResourceAsync("Swish.Payment.Return.NotSettled");
+                    var targetUrl = differentCustomer ? null : BuildOrderDetailsUrl(order.Id);
+                    var details = await GetResourceAsync("Swish.Payment.Return.PendingSettlement.Details");
+                    return await BuildErrorViewAsync(message, targetUrl, details);
                 }
 
                 if (SwishStatus.IsPaid(status))
                 {
                     if (differentCustomer)
                     {
-                        var message = await GetLocaleResourceAsync("Swish.Payment.Return.PaidAnotherSession");
-                        return await DisplayTerminalAsync(string.Format(message, order.CustomOrderNumber), null, null);
+                        var message = await GetResourceAsync("Swish.Payment.Return.PaidAnotherSession");
+                        return await BuildErrorViewAsync(string.Format(message, order.CustomOrderNumber), null, null);
                     }
                     return RedirectToRoute("OrderDetails", new { orderId = order.Id });
                 }
@@ -146,11 +145,11 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 if (differentCustomer)
                 {
                     var message = SwishStatus.IsFailure(status)
-                        ? await GetFailureMessageAsync(status, payment?.ErrorCode)
-                        : await GetLocaleResourceAsync("Swish.Payment.Return.StillPending");
-                    return await DisplayTerminalAsync(message, null, null);
+                        ? await ResolveResultWarningAsync(status, payment?.ErrorCode)
+                        : await GetResourceAsync("Swish.Payment.Return.StillPending");
+                    return await BuildErrorViewAsync(message, null, null);
                 }
-                return Redirect(GetOrderDetailsPageUrl(customerGuid, orderGuid));
+                return Redirect(BuildPayUrl(customerGuid, orderGuid));
             }
 
             if (!SwishStatus.IsPaid(status))
@@ -158,25 +157,25 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 if (differentCustomer)
                 {
                     var message = SwishStatus.IsFailure(status)
-                        ? await GetFailureMessageAsync(status, payment?.ErrorCode)
-                        : await GetLocaleResourceAsync("Swish.Payment.Return.StillPending");
-                    return await DisplayTerminalAsync(message, null, null);
+                        ? await ResolveResultWarningAsync(status, payment?.ErrorCode)
+                        : await GetResourceAsync("Swish.Payment.Return.StillPending");
+                    return await BuildErrorViewAsync(message, null, null);
                 }
-                return Redirect(GetOrderDetailsPageUrl(customerGuid, orderGuid));
+                return Redirect(BuildPayUrl(customerGuid, orderGuid));
             }
 
             var orderStore = await _storeService.GetStoreByIdAsync(pending.StoreId) ?? store;
-            var (createdOrder, errors) = await TryCreateOrderAsync(customer, orderStore, orderGuid, payment);
+            var (createdOrder, errors) = await PlaceOrderAsync(orderGuid, customer, orderStore, payment);
             if (createdOrder == null)
             {
                 var targetUrl = differentCustomer ? null : Url.RouteUrl("Homepage");
-                var details = await GetLocaleResourceAsync("Swish.Payment.Terminal.Details");
-                return await DisplayOrderErrorsAsync(errors, targetUrl, details);
+                var details = await GetResourceAsync("Swish.Payment.Terminal.Details");
+                return await BuildErrorViewAsync(errors, targetUrl, details);
             }
 
             try
             {
-                await _manager.CheckPaymentAsync(payment, createdOrder);
+                await _swishPaymentManager.CheckPaymentAsync(payment, createdOrder);
             }
             catch (Exception ex)
             {
@@ -185,8 +184,8 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 
             if (differentCustomer)
             {
-                var message = await GetLocaleResourceAsync("Swish.Payment.Return.PaidAnotherSession");
-                return await DisplayTerminalAsync(string.Format(message, createdOrder.CustomOrderNumber), null, null);
+                var message = await GetResourceAsync("Swish.Payment.Return.PaidAnotherSession");
+                return await BuildErrorViewAsync(string.Format(message, createdOrder.CustomOrderNumber), null, null);
             }
             return RedirectToRoute("OrderDetails", new { orderId = createdOrder.Id });
         }
@@ -200,11 +199,11 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
         [HttpPost]
         public async Task<IActionResult> CancelHandler(Guid customerGuid, Guid orderGuid)
         {
-            if (!await IsPaymentMethodActiveAsync())
+            if (!await IsPaymentMethodEnabledAsync())
                 throw new NopException("Swish module cannot be loaded");
 
             var store = await _storeContext.GetCurrentStoreAsync();
-            var (customer, differentCustomer) = await ResolveCustomerAsync(customerGuid);
+            var (customer, differentCustomer) = await GetCustomerAsync(customerGuid);
             if (customer == null)
                 return RedirectToRoute("Homepage");
 
@@ -213,16 +212,16 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 return Challenge();
 
             var storeId = order?.StoreId ?? store.Id;
-            var pending = await _manager.GetPendingAsync(customer, storeId);
-            if (_debugMode)
-                await TraceAsync($"cancel: customerGuid={customerGuid}, orderGuid={orderGuid}, order={order?.Id}, pending={pending?.Id}");
+            var pending = await _swishPaymentManager.GetPendingAsync(customer, storeId);
+            if (_showDebugInfo)
+                await LogDetailedExceptionAsync($"cancel: customerGuid={customerGuid}, orderGuid={orderGuid}, order={order?.Id}, pending={pending?.Id}");
 
             SwishPaymentRequest payment = null;
             if (pending != null && pending.OrderGuid == orderGuid)
             {
                 try
                 {
-                    payment = await _manager.CancelAsync(pending, order, SwishDefaults.CancelMessage);
+                    payment = await _swishPaymentManager.CancelAsync(pending, order, SwishDefaults.CancelMessage);
                 }
                 catch (Exception ex)
                 {
@@ -231,18 +230,18 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
             }
 
             if (payment != null && SwishStatus.IsPaid(payment.Status))
-                return Redirect(GetReturnHandlerUrl(customerGuid, orderGuid));
+                return Redirect(BuildReturnUrl(customerGuid, orderGuid));
 
             if (order != null)
             {
-                var message = await GetLocaleResourceAsync("Swish.Payment.Cancel.Cancelled");
-                var targetUrl = differentCustomer ? null : GetOrderDetailsPageUrl(order.Id);
-                var details = await GetLocaleResourceAsync("Swish.Payment.Cancel.Cancelled.Details");
-                return await DisplayTerminalAsync(message, targetUrl, details);
+                var message = await GetResourceAsync("Swish.Payment.Cancel.Cancelled");
+                var targetUrl = differentCustomer ? null : BuildOrderDetailsUrl(order.Id);
+                var details = await GetResourceAsync("Swish.Payment.Cancel.Cancelled.Details");
+                return await BuildErrorViewAsync(message, targetUrl, details);
             }
 
-            await _manager.ClearPendingAsync(customer, storeId, orderGuid);
-            var status = await GetLocaleResourceAsync("Swish.Payment.Cancel.Cancelled");
+            await _swishPaymentManager.ClearPendingAsync(customer, storeId, orderGuid);
+            var status = await GetResourceAsync("Swish.Payment.Cancel.Cancelled");
             _notificationService.WarningNotification(status, true);
             return RedirectToRoute("Homepage");
         }

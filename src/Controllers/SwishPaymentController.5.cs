@@ -26,7 +26,7 @@ public partial class SwishPaymentController : BasePaymentController
 
         try
         {
-            body = await GetRequestBodyAsync();
+            body = await ReadRawBodyAsync();
             if (!string.IsNullOrWhiteSpace(body))
                 posted = JsonConvert.DeserializeObject<SwishPaymentRequest>(body);
         }
@@ -36,14 +36,14 @@ public partial class SwishPaymentController : BasePaymentController
         }
 
         var id = posted?.Id?.Trim();
-        var callbackIdentifier = Request.Headers[SwishConstants.CALLBACK_HEADER_NAME].ToString();
-        if (_logCallbackPayloads)
-            await WriteCallbackLogAsync($"Вход callback ip={_webHelper.GetCurrentIpAddress()} headers={callbackIdentifier}{Environment.NewLine}{SwishTextHelper.MaskAliases(body)}");
+        var callbackIdentifier = Request.Headers[SwishDefaults.CallbackHeaderName].ToString();
+        if (_showDebugInfo)
+            await LogDetailedExceptionAsync($"Вход callback ip={_webHelper.GetCurrentIpAddress()} headers={callbackIdentifier}{Environment.NewLine}{SwishTextHelper.MaskAliases(body)}");
 
         if (!SwishUuid.IsValid(id))
             return Ok();
 
-        if (!await IsOwnCallbackAsync())
+        if (!await IsPaymentMethodEnabledAsync())
             return Ok();
 
         try
@@ -62,7 +62,7 @@ public partial class SwishPaymentController : BasePaymentController
             }
             if (order is null && entry is null)
             {
-                await WriteCallbackLogAsync($"OrderNotFound callback {id} paymentReference {posted.PayeePaymentReference}");
+                await LogDetailedExceptionAsync($"OrderNotFound callback {id} paymentReference {posted.PayeePaymentReference}");
                 return Ok();
             }
 
@@ -75,7 +75,7 @@ public partial class SwishPaymentController : BasePaymentController
                     return Ok();
                 }
                 if (string.IsNullOrWhiteSpace(callbackIdentifier))
-                    await WriteCallbackLogAsync($"NoCallbackIdentifier callback {id}");
+                    await LogDetailedExceptionAsync($"NoCallbackIdentifier callback {id}");
             }
 
             var pending = entry ?? new SwishPendingPayment
@@ -88,7 +88,7 @@ public partial class SwishPaymentController : BasePaymentController
                 CreatedOnUtc = order.CreatedOnUtc
             };
 
-            var payment = await _swishPaymentManager.GetStatusAsync(pending, allowCreateMissingTemporaryOrder: true);
+            var payment = await _swishPaymentManager.GetStatusAsync(pending, bypassThrottle: true);
             if (payment is null)
                 return Ok();
 
@@ -122,18 +122,18 @@ public partial class SwishPaymentController : BasePaymentController
 
             var store = await _storeService.GetStoreByIdAsync(entry.StoreId) ?? await _storeContext.GetCurrentStoreAsync();
             await _workContext.SetCurrentCustomerAsync(customer);
-            var (createdOrder, _) = await CreateOrderAsync(customer, store, entry.OrderGuid, payment);
+            var (createdOrder, _) = await PlaceOrderAsync(entry.OrderGuid, customer, store, payment);
             if (createdOrder is not null)
                 await _swishPaymentManager.CheckPaymentAsync(payment, createdOrder);
         }
         catch (NoFoundOrderException exc)
         {
-            await WriteCallbackLogAsync($"NoCreateOrderException {exc.Message}");
+            await LogDetailedExceptionAsync($"NoCreateOrderException {exc.Message}");
         }
         catch (Exception exc)
         {
             await _logger.ErrorAsync($"Ошибка обработки callback Swish {id}: {exc.Message}", exc);
-            await WriteCallbackLogAsync($"Исключение callback {exc.Message}");
+            await LogDetailedExceptionAsync($"Исключение callback {exc.Message}");
         }
 
         return Ok();
@@ -149,7 +149,7 @@ public partial class SwishPaymentController : BasePaymentController
 
         try
         {
-            body = await GetRequestBodyAsync();
+            body = await ReadRawBodyAsync();
             if (!string.IsNullOrWhiteSpace(body))
                 posted = JsonConvert.DeserializeObject<SwishRefund>(body);
         }
@@ -159,14 +159,14 @@ public partial class SwishPaymentController : BasePaymentController
         }
 
         var id = posted?.Id?.Trim();
-        var callbackIdentifier = Request.Headers[SwishConstants.CALLBACK_HEADER_NAME].ToString();
-        if (_logCallbackPayloads)
-            await WriteCallbackLogAsync($"Вход callback refund ip={_webHelper.GetCurrentIpAddress()} headers={callbackIdentifier}{Environment.NewLine}{SwishTextHelper.MaskAliases(body)}");
+        var callbackIdentifier = Request.Headers[SwishDefaults.CallbackHeaderName].ToString();
+        if (_showDebugInfo)
+            await LogDetailedExceptionAsync($"Вход callback refund ip={_webHelper.GetCurrentIpAddress()} headers={callbackIdentifier}{Environment.NewLine}{SwishTextHelper.MaskAliases(body)}");
 
         if (!SwishUuid.IsValid(id))
             return Ok();
 
-        if (!await IsOwnCallbackAsync())
+        if (!await IsPaymentMethodEnabledAsync())
             return Ok();
 
         try
@@ -176,7 +176,7 @@ public partial class SwishPaymentController : BasePaymentController
         catch (Exception exc)
         {
             await _logger.ErrorAsync($"Ошибка обработки callback возврата Swish {id}: {exc.Message}", exc);
-            await WriteCallbackLogAsync($"Исключение callback refund {exc.Message}");
+            await LogDetailedExceptionAsync($"Исключение callback refund {exc.Message}");
         }
 
         return Ok();

@@ -18,13 +18,11 @@ using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Security;
 using Nop.Services.Stores;
-using Nop.Services.Tax;
 using Nop.Web.Framework.Controllers;
 using MelveVo.Plugin.Payments.SwishPayment.Helpers;
 
 namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 {
-    [AutoValidateAntiforgeryToken]
     public partial class SwishPaymentController : BasePaymentController
     {
         [NonAction]
@@ -92,8 +90,8 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                                 (await _workContext.GetCurrentCustomerAsync())?.Id == customer.Id)
                                 await HttpContext.Session.SetAsync<ProcessPaymentRequest>(SwishDefaults.OrderPaymentInfoSessionKey, null);
 
-                            if (_verbose)
-                                await WriteLogAsync($"[{placeOrderResult.PlacedOrder.Id}: {placeOrderResult.PlacedOrder.CustomOrderNumber}] {orderGuid} = {placeOrderResult.PlacedOrder.OrderTotal}, {payment?.Id}");
+                            if (_showDebugInfo)
+                                await LogDetailedExceptionAsync($"[{placeOrderResult.PlacedOrder.Id}: {placeOrderResult.PlacedOrder.CustomOrderNumber}] {orderGuid} = {placeOrderResult.PlacedOrder.OrderTotal}, {payment?.Id}");
 
                             return (placeOrderResult.PlacedOrder, errors);
                         }
@@ -119,7 +117,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 sb.AppendLine($"    {error}");
 
             await _logger.ErrorAsync(sb.ToString());
-            await WriteLogAsync(sb.ToString());
+            await LogDetailedExceptionAsync(sb.ToString());
 
             return (null, errors);
         }

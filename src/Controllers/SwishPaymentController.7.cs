@@ -23,7 +23,6 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
     /// <summary>
     /// Controller for SwishPayment plugin
     /// </summary>
-    [AutoValidateAntiforgeryToken]
     public partial class SwishPaymentController : BasePaymentController
     {
         #region Methods
@@ -45,7 +44,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
             {
                 model.Warnings.Add(warning);
             }
-            string viewPath = await ResolveViewPathHelper.GetViewPathAsync(SwishPaymentDefaults.PaymentResultErrorViewPath);
+            string viewPath = await ResolveViewPathHelper.GetViewPathAsync(SwishDefaults.PaymentResultErrorViewPath);
             return View(viewPath, model);
         }
 
@@ -53,34 +52,34 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
         {
             string firstErrorCode = exc.FirstErrorCode;
             if (string.Equals(firstErrorCode, SwishErrorCodes.Validation, StringComparison.OrdinalIgnoreCase))
-                return await GetLocalizedResourceOrDefaultAsync(SwishPaymentDefaults.ErrorValidationMessage);
+                return await GetResourceAsync(SwishDefaults.ErrorValidationMessage);
             if (string.Equals(firstErrorCode, SwishErrorCodes.RetryableFromTs, StringComparison.OrdinalIgnoreCase))
-                return await GetLocalizedResourceOrDefaultAsync(SwishPaymentDefaults.ErrorRetryableFromTsMessage);
+                return await GetResourceAsync(SwishDefaults.ErrorRetryableFromTsMessage);
 
             string firstErrorMessageKey = SwishStatus.ResourceKeyForError(firstErrorCode);
-            if (!firstErrorMessageKey.EndsWith("Unexpected", StringComparison.Ordinal))
-                return await GetLocalizedResourceOrDefaultAsync(firstErrorMessageKey);
+            if (!firstErrorMessageKey.EndsWith("Unknown", StringComparison.Ordinal))
+                return await GetResourceAsync(firstErrorMessageKey);
             if (exc.IsValidation && !string.IsNullOrWhiteSpace(firstErrorCode))
-                return string.Format(await GetLocalizedResourceOrDefaultAsync(SwishPaymentDefaults.ErrorApiMessage), exc.Message);
+                return string.Format(await GetResourceAsync(SwishDefaults.ErrorApiMessage), exc.Message);
 
-            return await GetLocalizedResourceOrDefaultAsync(firstErrorMessageKey);
+            return await GetResourceAsync(firstErrorMessageKey);
         }
 
         protected async Task<string> ResolveResultWarningAsync(string status, string errorCode)
         {
-            return await GetLocalizedResourceOrDefaultAsync(SwishStatus.ResourceKeyForStatus(status, errorCode));
+            return await GetResourceAsync(SwishStatus.ResourceKeyForStatus(status, errorCode));
         }
 
         protected async Task<bool> IsPaymentMethodEnabledAsync()
         {
-            return await _pluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName) is SwishPaymentProcessor swishPaymentProcessor
-                && _pluginManager.IsPluginActive(swishPaymentProcessor);
+            return await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName) is SwishPaymentProcessor swishPaymentProcessor
+                && _paymentPluginManager.IsPluginActive(swishPaymentProcessor);
         }
 
         private async Task LogDetailedExceptionAsync(string message)
         {
-            if (_detailedLoggingEnabled && _detailedLogger != null)
-                await _detailedLogger.LogMessageAsync(message);
+            if (_showDebugInfo && _zendatraLogger != null)
+                await _zendatraLogger.LogMessageAsync(message);
         }
 
         #endregion

@@ -19,16 +19,16 @@ public partial class SwishPaymentController : BasePaymentController
 {
     public async Task<IActionResult> StartAsync(Guid customerGuid, Guid orderGuid, bool retry = false)
     {
-        if (!await HasAccessAsync())
+        if (!await IsPaymentMethodEnabledAsync())
             throw new NopException("Access.Denied");
 
-        var (customer, hasEStashIdentity) = await EnsureCustomerAsync(customerGuid);
+        var (customer, hasEStashIdentity) = await GetCustomerAsync(customerGuid);
         if (customer is null)
         {
             var message = string.Format(
                 await GetResourceAsync("Plugins.MelveVo.SwishPayment.Message.PayRedirect"),
                 customerGuid);
-            return await IdentityViewAsync(message, null, null);
+            return await BuildErrorViewAsync(message, null, null);
         }
 
         var existingOrder = await _orderService.GetOrderByGuidAsync(orderGuid);
@@ -38,12 +38,12 @@ public partial class SwishPaymentController : BasePaymentController
 
         var store = await _storeContext.GetCurrentStoreAsync();
         var storeId = existingOrder?.StoreId ?? store.Id;
-        var settings = await _swishPaymentService.LoadSettingsAsync(storeId);
+        var settings = await _swishPaymentManager.LoadSettingsAsync(storeId);
 
         if (existingOrder is not null &&
             existingOrder.PaymentStatus != PaymentStatus.Pending)
         {
-            if (IsFinalOrderStatus(existingOrder))
+            if (IsTerminalPaid(existingOrder))
             {
                 if (hasEStashIdentity)
                 {
@@ -51,7 +51,7 @@ public partial class SwishPaymentController : BasePaymentController
                         await GetResourceAsync(
                             "Plugins.MelveVo.SwishPayment.Message.PayRedirect"),
                         existingOrder.CustomOrderNumber);
-                    return await IdentityViewAsync(finalMessage, null, null);
+                    return await BuildErrorViewAsync(finalMessage, null, null);
                 }
 
                 return RedirectToRoute("OrderDetails", new { orderId = existingOrder.Id });
@@ -62,13 +62,13 @@ public partial class SwishPaymentController : BasePaymentController
                     "Plugins.MelveVo.SwishPayment.Message.OrderStatus"),
                 existingOrder.CustomOrderNumber,
                 existingOrder.PaymentStatus);
-            var returnUrl = GetOrderDetailsUrl(existingOrder.Id);
+            var returnUrl = BuildOrderDetailsUrl(existingOrder.Id);
             var continueButton = await GetResourceAsync(
                 "Plugins.MelveVo.SwishPayment.Message.ContinueButton");
-            return await IdentityViewAsync(message, returnUrl, continueButton);
+            return await BuildErrorViewAsync(message, returnUrl, continueButton);
         }
 
-        var pending = await _swishPaymentService.GetPendingAsync(customer, storeId);
+        var pending = await _swishPaymentManager.GetPendingAsync(customer, storeId);
         var isPendingForOrder = pending != null && pending.OrderGuid == orderGuid;
         if (existingOrder is null && !isPendingForOrder)
         {
@@ -77,7 +77,7 @@ public partial class SwishPaymentController : BasePaymentController
             var returnUrl = Url.RouteUrl("ShoppingCart")!;
             var continueButton = await GetResourceAsync(
                 "Plugins.MelveVo.SwishPayment.Message.ContinueButton");
-            return await IdentityViewAsync(journalMessage, returnUrl, continueButton);
+            return await BuildErrorViewAsync(journalMessage, returnUrl, continueButton);
         }
 
         SwishPaymentRequest? statusResponse = null;
@@ -87,7 +87,7 @@ public partial class SwishPaymentController : BasePaymentController
             {
                 if (existingOrder is null)
                 {
-                    var validationErrors = await _swishPaymentService.ValidateCheckoutAsync(customer, store);
+                    var validationErrors = await _swishPaymentManager.ValidateCheckoutAsync(customer, store);
                     if (validationErrors.Any())
                     {
                         string? cartUrl = hasEStashIdentity
@@ -95,7 +95,7 @@ public partial class SwishPaymentController : BasePaymentController
                             : Url.RouteUrl("ShoppingCart");
                         var cartContinueButton = await GetResourceAsync(
                             "Plugins.MelveVo.SwishPayment.Message.ContinueButton");
-                        return await ValidationErrorsViewAsync(
+                        return await BuildErrorViewAsync(
                             validationErrors, cartUrl, cartContinueButton);
                     }
                 }
@@ -103,16 +103,16 @@ public partial class SwishPaymentController : BasePaymentController
                 var phoneNumber = isPendingForOrder ? pending!.PayerAlias : null;
                 if (!settings.ShowPhoneNumberField)
                     phoneNumber = null;
-                pending = await _swishPaymentService.EnsurePaymentRequestAsync(customer, store, orderGuid,
+                pending = await _swishPaymentManager.EnsurePaymentRequestAsync(customer, store, orderGuid,
                     existingOrder, phoneNumber, retry);
                 if (SwishStatus.IsPaid(pending.LastStatus))
-                    return Redirect(GetCompletedUrl(customerGuid, orderGuid));
+                    return Redirect(BuildReturnUrl(customerGuid, orderGuid));
                 if (retry)
-                    return Redirect(GetStatusUrl(customerGuid, orderGuid));
+                    return Redirect(BuildPayUrl(customerGuid, orderGuid));
             }
             else
             {
-                statusResponse = await _swishPaymentService.GetStatusAsync(pending!, false);
+                statusResponse = await _swishPaymentManager.GetStatusAsync(pending!, false);
             }
         }
         catch (SwishException ex)
@@ -120,28 +120,28 @@ public partial class SwishPaymentController : BasePaymentController
             await _logger.ErrorAsync(
                 $"Swish payment request failed for order {orderGuid}: {ex.Message}", ex, null);
             if (existingOrder is not null)
-                await _swishPaymentService.SaveOrderNoteAsync(existingOrder,
+                await _swishPaymentManager.SaveOrderNoteAsync(existingOrder,
                     $"Swish payment request failed: {ex.Message}", false, false);
 
-            var payErrorModel = await PreparePayModelAsync(
-                customer, orderGuid, existingOrder, isPendingForOrder ? pending : null, settings);
+            var payErrorModel = await PrepareModelAsync(
+                customer, orderGuid, existingOrder, settings, isPendingForOrder ? pending : null);
             payErrorModel.ErrorCode = ex.FirstErrorCode;
-            payErrorModel.ErrorMessage = await GetErrorMessageAsync(ex);
-            return await PayAsync(payErrorModel);
+            payErrorModel.ErrorMessage = await ParseErrorMessageAsync(ex);
+            return await PaymentInfoViewAsync(payErrorModel);
         }
 
         var status = statusResponse?.Status ?? pending!.LastStatus;
         var normalizedStatus = SwishStatus.Normalize(status);
         if (SwishStatus.IsPaid(normalizedStatus))
-            return Redirect(GetCompletedUrl(customerGuid, orderGuid));
+            return Redirect(BuildReturnUrl(customerGuid, orderGuid));
 
-        var payModel = await PreparePayModelAsync(customer, orderGuid, existingOrder,
-            pending, settings);
+        var payModel = await PrepareModelAsync(customer, orderGuid, existingOrder,
+            settings, pending);
         payModel.Status = normalizedStatus;
         if (SwishStatus.IsFailure(normalizedStatus))
         {
             payModel.ErrorCode = statusResponse?.ErrorCode ?? pending!.LastErrorCode;
-            payModel.ErrorMessage = await GetStatusErrorMessageAsync(normalizedStatus, payModel.ErrorCode);
+            payModel.ErrorMessage = await ResolveResultWarningAsync(normalizedStatus, payModel.ErrorCode);
             payModel.IsUncertain = SwishStatus.IsUncertain(payModel.ErrorCode);
         }
         else if (DateTime.UtcNow > pending!.ExpiresOnUtc)
@@ -151,10 +151,10 @@ public partial class SwishPaymentController : BasePaymentController
  await GetResourceAsync("Plugins.MelveVo.SwishPayment.Errors.RequestExpired");
         }
 
-        if (_debugLoggingEnabled)
-            await LogDebugAsync(
+        if (_showDebugInfo)
+            await LogDetailedExceptionAsync(
                     $"Swish status page for customer {customerGuid}, order {orderGuid}, pending {pending!.Id}, status {payModel.Status}, eCommerce {payModel.IsECommerce}, expires in {payModel.ExpiresInSeconds}");
 
-        return await PayAsync(payModel);
+        return await PaymentInfoViewAsync(payModel);
     }
 }

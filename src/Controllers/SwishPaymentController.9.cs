@@ -28,7 +28,7 @@ public partial class SwishPaymentController : BasePaymentController
 {
 	private async Task<IActionResult> PaymentInfoViewAsync(PayModel model)
 	{
-		DisableResponseCaching();
+		SetNoCacheHeaders();
 		return View(await ResolveViewPathHelper.GetViewPathAsync("PaymentInfo"), model);
 	}
 
@@ -40,22 +40,22 @@ public partial class SwishPaymentController : BasePaymentController
 		{
 			OrderGuid = orderGuid,
 			CustomerGuid = customerGuid,
-			Mode = order == null ? CreateOrderMode.Create : CreateOrderMode.UpdateExisting,
+			Mode = order == null ? CreateOrderMode.AfterPayment : CreateOrderMode.BeforePayment,
 			TestMode = settings.UseSandbox,
 			ShowPhoneNumberField = settings.ShowPhoneNumberField,
 			PollIntervalMs = SwishDefaults.StatusPollIntervalMs,
-			Status = pending?.LastStatus ?? SwishPaymentStatus.Unknown,
-			StatusUrl = Url.RouteUrl(SwishDefaults.StatusRoute, new { customerGuid = customerGuid, orderGuid = orderGuid }, GetUrlProtocol()),
-			UsePhoneUrl = Url.RouteUrl(SwishDefaults.UsePhoneRoute, new { customerGuid = customerGuid, orderGuid = orderGuid }, GetUrlProtocol()),
-			CancelUrl = Url.RouteUrl(SwishDefaults.CancelHandlerRoute, new { customerGuid = customerGuid, orderGuid = orderGuid }, GetUrlProtocol()),
-			ReturnUrl = GetReturnUrl(customerGuid, orderGuid),
-			RetryUrl = GetRetryUrl(customerGuid, orderGuid),
-			QrUrl = Url.RouteUrl(SwishDefaults.QrRoute, new { customerGuid = customerGuid, orderGuid = orderGuid, v = pending?.Id }, GetUrlProtocol()),
+			Status = pending?.LastStatus ?? Services.SwishStatus.Unknown,
+			StatusUrl = Url.RouteUrl(SwishDefaults.StatusRoute, new { customerGuid = customerGuid, orderGuid = orderGuid }, GetRequestProtocol()),
+			UsePhoneUrl = Url.RouteUrl(SwishDefaults.UsePhoneRoute, new { customerGuid = customerGuid, orderGuid = orderGuid }, GetRequestProtocol()),
+			CancelUrl = Url.RouteUrl(SwishDefaults.CancelHandlerRoute, new { customerGuid = customerGuid, orderGuid = orderGuid }, GetRequestProtocol()),
+			ReturnUrl = BuildReturnUrl(customerGuid, orderGuid),
+			RetryUrl = BuildPayUrl(customerGuid, orderGuid),
+			QrUrl = Url.RouteUrl(SwishDefaults.QrRoute, new { customerGuid = customerGuid, orderGuid = orderGuid, v = pending?.Id }, GetRequestProtocol()),
 		};
 
 		if (order != null)
 		{
-			model.BackUrl = GetOrderDetailsUrl(order.Id);
+			model.BackUrl = BuildOrderDetailsUrl(order.Id);
 			model.BackText = await GetResourceAsync("MelveVo.Order.ProducInfo");
 		}
 		else
@@ -82,10 +82,10 @@ public partial class SwishPaymentController : BasePaymentController
 		}
 		if (amount <= 0 && order != null)
 		{
-			try { amount = await _orderHelper.OrderTotalInSekAsync(order); } catch { amount = 0m; }
+			try { amount = await _swishPaymentManager.OrderTotalInSekAsync(order); } catch { amount = 0m; }
 		}
 
-		var sekCurrency = await _orderHelper.GetSekCurrencyAsync();
+		var sekCurrency = await _swishPaymentManager.GetSekCurrencyAsync();
 		var language = await _workContext.GetWorkingLanguageAsync();
 
 		model.AmountText = sekCurrency != null
@@ -105,9 +105,9 @@ public partial class SwishPaymentController : BasePaymentController
 		if (customer == null)
 			return (null, false);
 
-		if (_useOfRestCheckoutClosingTempEmailControllerIsEnabled)
+		if (_showDebugInfo)
 		{
-			await LogInformationAsync($"Swish payment page switching customer from {currentCustomer?.Id} to {customer.Id}");
+			await LogDetailedExceptionAsync($"Swish payment page switching customer from {currentCustomer?.Id} to {customer.Id}");
 		}
 
 		return (customer, true);

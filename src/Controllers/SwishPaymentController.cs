@@ -103,6 +103,23 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 });
         }
 
+        private IActionResult ErrorJson(
+            string error)
+        {
+            return ErrorJson(new List<string> { error });
+        }
+
+        private IActionResult ErrorJson(
+            IList<string> errors)
+        {
+            return Json(
+                new
+                {
+                    ok = false,
+                    errors = errors
+                });
+        }
+
         private string GetRequestProtocol()
         {
             return _webHelper.GetCurrentRequestProtocol();
@@ -151,7 +168,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 
         public async Task<IActionResult> RedirectHandler(int orderId)
         {
-            if (!await IsConfirmedAsync())
+            if (!await IsPaymentMethodEnabledAsync())
             {
                 throw new NopException("");
             }
@@ -181,7 +198,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 
             if (_showDebugInfo)
             {
-                await LogAsync(
+                await LogDetailedExceptionAsync(
                     "" + order.Id +
                     "" + order.PaymentStatus +
                     "" + order.AuthorizationTransactionId +
@@ -200,7 +217,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                     order.CustomOrderNumber,
                     order.PaymentStatus);
 
-                return await WarningAsync(
+                return await BuildErrorViewAsync(
                     warning,
                     BuildOrderDetailsUrl(order.Id),
                     await GetResourceAsync(""));
@@ -238,23 +255,23 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 await _logger.ErrorAsync("" + order.Id + "" + exc.Message, exc);
                 await _swishPaymentManager.SaveOrderNoteAsync(order, "" + exc.Message, false, false);
 
-                var model = await PreparePayModelAsync(
+                var model = await PrepareModelAsync(
                     customer,
                     order.OrderGuid,
                     order,
-                    matches ? pending : null,
-                    settings);
+                    settings,
+                    matches ? pending : null);
 
                 model.ErrorCode = exc.FirstErrorCode;
-                model.ErrorMessage = await GetInvalidPayeeBlockingMessageAsync(exc);
+                model.ErrorMessage = await ParseErrorMessageAsync(exc);
 
-                return await PreparePayViewAsync(model);
+                return await PaymentInfoViewAsync(model);
             }
             catch (Exception exc)
             {
                 await _logger.ErrorAsync("" + order.Id + "" + exc.Message, exc);
 
-                return await WarningAsync(
+                return await BuildErrorViewAsync(
                     await GetResourceAsync(""),
                     BuildOrderDetailsUrl(order.Id),
                     await GetResourceAsync(""));

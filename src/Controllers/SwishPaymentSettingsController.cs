@@ -544,7 +544,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 }
             } else {
 
-                var message = "Plugins.ZENDATRA.DemoTrial.Extended";
+                var message = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.DemoTrial.Extended");
 
                 SuccessNotification(message);
 

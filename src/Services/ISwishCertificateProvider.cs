@@ -25,8 +25,8 @@ public interface ISwishCertificateProvider
 
     CertificateInfo Describe(SwishPaymentSettings settings);
 
-    /// <summary>Saves an uploaded certificate; returns (path, warning).</summary>
-    System.Threading.Tasks.Task<(string path, string warning)> SaveUploadedAsync(int storeScope, byte[] fileBytes, string fileName, string? password, byte[]? keyBytes = null);
+    /// <summary>Saves an uploaded certificate; returns (path, password).</summary>
+    System.Threading.Tasks.Task<(string path, string password)> SaveUploadedAsync(int storeScope, byte[] fileBytes, string fileName, string? password, byte[]? keyBytes = null);
 
     bool TryNextKeyStorage(SwishPaymentSettings settings);
 

@@ -287,6 +287,9 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
                 if (response.Headers.TryGetValues("x-request-id", out var requestIds))
                     result.RequestId = requestIds.FirstOrDefault();
 
+                if (response.Headers.TryGetValues("PaymentRequestToken", out var tokens))
+                    result.Token = tokens.FirstOrDefault();
+
                 if (binary && result.StatusCode < 400)
                 {
                     result.BinaryBody = await response.Content.ReadAsByteArrayAsync(timeout.Token);
@@ -399,7 +402,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
             }
         }
 
-        public virtual async Task<(string Id, string Location)> CreatePaymentRequestAsync(string instructionUuid, SwishCreatePaymentRequest body,
+        public virtual async Task<(string id, string token)> CreatePaymentRequestAsync(string instructionUuid, SwishCreatePaymentRequest body,
             SwishPaymentSettings settings)
         {
             if (body == null)
@@ -407,20 +410,20 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
 
             var id = NormalizePaymentId(instructionUuid, nameof(instructionUuid));
 
-            var response = await SendAsync(HttpMethod.Put, $"{GetApiBaseUrl(settings)}{SwishDefaults.PaymentRequestsV2}{id}", body, JsonContentType, settings);
+            var response = await SendAsync(HttpMethod.Put, $"{GetApiBaseUrl(settings)}{SwishDefaults.PaymentRequestsV2}/{id}", body, JsonContentType, settings);
 
             var serverId = ExtractIdFromLocation(response.Location);
             if (SwishUuid.IsValid(serverId))
                 id = serverId.ToUpperInvariant();
 
-            var requestId = string.IsNullOrWhiteSpace(response.RequestId) ? null : response.RequestId.Trim();
+            var token = string.IsNullOrWhiteSpace(response.Token) ? null : response.Token.Trim();
 
-            return (id, requestId);
+            return (id, token);
         }
 
         public virtual async Task<SwishPaymentRequest> GetPaymentRequestAsync(string id, SwishPaymentSettings settings)
         {
-            var response = await SendAsync(HttpMethod.Get, $"{GetApiBaseUrl(settings)}{SwishDefaults.PaymentRequestsV1}{NormalizePaymentId(id, nameof(id))}", null, null, settings);
+            var response = await SendAsync(HttpMethod.Get, $"{GetApiBaseUrl(settings)}{SwishDefaults.PaymentRequestsV1}/{NormalizePaymentId(id, nameof(id))}", null, null, settings);
 
             var paymentRequest = ParseJson<SwishPaymentRequest>(response.Body)
                                  ?? throw new SwishException($"Swish returned no payment request for id {id} sent.");
@@ -439,7 +442,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
 
             try
             {
-                var response = await SendAsync(new HttpMethod("PATCH"), $"{GetApiBaseUrl(settings)}{SwishDefaults.PaymentRequestsV1}{paymentId}", body, JsonPatchContentType, settings);
+                var response = await SendAsync(new HttpMethod("PATCH"), $"{GetApiBaseUrl(settings)}{SwishDefaults.PaymentRequestsV1}/{paymentId}", body, JsonPatchContentType, settings);
 
                 // Empty body - fetch the payment request to return the current state.
                 var refreshed = ParseJson<SwishPaymentRequest>(response.Body);
@@ -461,7 +464,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
 
             var id = NormalizePaymentId(instructionUuid, nameof(instructionUuid));
 
-            var response = await SendAsync(HttpMethod.Put, $"{GetApiBaseUrl(settings)}{SwishDefaults.RefundsV2}{id}", body, JsonContentType, settings);
+            var response = await SendAsync(HttpMethod.Put, $"{GetApiBaseUrl(settings)}{SwishDefaults.RefundsV2}/{id}", body, JsonContentType, settings);
 
             var serverId = ExtractIdFromLocation(response.Location);
             return SwishUuid.IsValid(serverId) ? serverId.ToUpperInvariant() : id;
@@ -469,7 +472,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
 
         public virtual async Task<SwishRefund> GetRefundAsync(string id, SwishPaymentSettings settings)
         {
-            var response = await SendAsync(HttpMethod.Get, $"{GetApiBaseUrl(settings)}{SwishDefaults.RefundsV1}{NormalizePaymentId(id, nameof(id))}", null, null, settings);
+            var response = await SendAsync(HttpMethod.Get, $"{GetApiBaseUrl(settings)}{SwishDefaults.RefundsV1}/{NormalizePaymentId(id, nameof(id))}", null, null, settings);
 
             var refund = ParseJson<SwishRefund>(response.Body)
                          ?? throw new SwishException($"Swish returned no refund for id {id}.");
@@ -496,7 +499,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
                 Transparent = false
             };
 
-            var response = await SendAsync(HttpMethod.Post, SwishDefaults.QrApiUrl, qrRequest, "image/png", settings, binary: true);
+            var response = await SendAsync(HttpMethod.Post, $"{SwishDefaults.QrApiUrl}/v1/commerce", qrRequest, JsonContentType, settings, binary: true);
 
             if (response.BinaryBody == null || response.BinaryBody.Length == 0)
                 throw new SwishException("Empty QR code response from Swish");
@@ -504,7 +507,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
             return response.BinaryBody;
         }
 
-        public virtual async Task<(bool Success, string Message)> TestConnectionAsync(SwishPaymentSettings settings)
+        public virtual async Task<(bool success, string message)> TestConnectionAsync(SwishPaymentSettings settings)
         {
             var environment = SwishEnvironment.GetName(settings?.UseSandbox ?? true);
 
@@ -558,6 +561,8 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
             public string Location { get; set; }
 
             public string RequestId { get; set; }
+
+            public string Token { get; set; }
         }
     }
 }

@@ -18,7 +18,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         var sekPaidInSwish = string.IsNullOrWhiteSpace(payment.Currency) || SwishStatus.Is(payment.Currency!, SwishDefaults.Currency);
         var amountDifference = Math.Abs(paymentAmount - orderTotalInSek);
 
-        if (LogAmountValidation)
+        if (_showDebugInfo)
             await LogAsync(
                 $"Swish amount validation for order {order.Id}: order total {order.OrderTotal}, customer currency {order.CustomerCurrencyCode}, currency rate {order.CurrencyRate}, order total in SEK {orderTotalInSek}, Swish amount {paymentAmount} {payment.Currency}");
 

@@ -30,79 +30,79 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
         {
             var warnings = new List<string>();
 
-            if (w.CheckoutDisabled)
+            if (_orderSettings.CheckoutDisabled)
             {
-                warnings.Add(await wa.GetResourceAsync("Shopping cart.CheckoutDisabled"));
+                warnings.Add(await _localizationService.GetResourceAsync("Shopping cart.CheckoutDisabled"));
                 return warnings;
             }
 
             var cart = customer != null && store != null
-                ? await vx.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id)
+                ? await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id)
                 : new List<ShoppingCartItem>();
 
             if (!cart.Any())
             {
-                warnings.Add(await wa.GetResourceAsync("Swish.Checkout.CartEmpty"));
+                warnings.Add(await _localizationService.GetResourceAsync("Swish.Checkout.CartEmpty"));
                 return warnings;
             }
 
-            if (await vs.IsGuestAsync(customer) && !w.AnonymousCheckoutAllowed)
-                warnings.Add(await wa.GetResourceAsync("Swish.Checkout.AnonymousNotAllowed"));
+            if (await _customerService.IsGuestAsync(customer) && !_orderSettings.AnonymousCheckoutAllowed)
+                warnings.Add(await _localizationService.GetResourceAsync("Swish.Checkout.AnonymousNotAllowed"));
 
-            var checkoutAttributesXml = await vt.GetAttributeAsync<string>(
+            var checkoutAttributesXml = await _genericAttributeService.GetAttributeAsync<string>(
                 customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
 
-            foreach (var cartWarning in await vx.GetShoppingCartWarningsAsync(cart, checkoutAttributesXml, true))
+            foreach (var cartWarning in await _shoppingCartService.GetShoppingCartWarningsAsync(cart, checkoutAttributesXml, true))
                 warnings.Add(cartWarning);
 
             foreach (var item in cart)
             {
-                var product = await t.GetProductByIdAsync(item.ProductId);
-                foreach (var itemWarning in await vx.GetShoppingCartItemWarningsAsync(
+                var product = await _productService.GetProductByIdAsync(item.ProductId);
+                foreach (var itemWarning in await _shoppingCartService.GetShoppingCartItemWarningsAsync(
                     customer, item.ShoppingCartType, product, store.Id, item.AttributesXml,
                     item.CustomerEnteredPrice, item.RentalStartDateUtc, item.RentalEndDateUtc,
                     item.Quantity, false, item.Id))
                     warnings.Add(itemWarning);
             }
 
-            var workingCurrency = await v.GetWorkingCurrencyAsync();
+            var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
 
-            if (!await wb.ValidateMinOrderSubtotalAmountAsync(cart))
+            if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
             {
-                var minOrderSubtotalAmount = await vw.ConvertFromPrimaryStoreCurrencyAsync(
-                    w.MinOrderSubtotalAmount, workingCurrency);
+                var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(
+                    _orderSettings.MinOrderSubtotalAmount, workingCurrency);
                 warnings.Add(string.Format(
-                    await wa.GetResourceAsync("Swish.Checkout.MinSubtotal"),
-                    await u.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
+                    await _localizationService.GetResourceAsync("Swish.Checkout.MinSubtotal"),
+                    await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
             }
 
-            if (!await wb.ValidateMinOrderTotalAmountAsync(cart))
+            if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
             {
-                var minOrderTotalAmount = await vw.ConvertFromPrimaryStoreCurrencyAsync(
-                    w.MinOrderTotalAmount, workingCurrency);
+                var minOrderTotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(
+                    _orderSettings.MinOrderTotalAmount, workingCurrency);
                 warnings.Add(string.Format(
-                    await wa.GetResourceAsync("Swish.Checkout.MinTotal"),
-                    await u.FormatPriceAsync(minOrderTotalAmount, true, false)));
+                    await _localizationService.GetResourceAsync("Swish.Checkout.MinTotal"),
+                    await _priceFormatter.FormatPriceAsync(minOrderTotalAmount, true, false)));
             }
 
-            var billingAddress = await vs.GetCustomerBillingAddressAsync(customer);
+            var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
             if (billingAddress == null || !CommonHelper.IsValidEmail(billingAddress.Email) ||
-                !(await vu.GetCountryByAddressAsync(billingAddress))?.AllowsBilling == true)
-                warnings.Add(await wa.GetResourceAsync("Swish.Checkout.BillingNotAvailable"));
+                !(await _countryService.GetCountryByAddressAsync(billingAddress))?.AllowsBilling == true)
+                warnings.Add(await _localizationService.GetResourceAsync("Swish.Checkout.BillingNotAvailable"));
 
-            if (await vx.ShoppingCartRequiresShippingAsync(cart))
+            if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
             {
-                var pickupPoint = await vt.GetAttributeAsync<PickupPoint>(customer,
+                var pickupPoint = await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer,
                     NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
 
-                if (!x.AllowPickupInStore || pickupPoint == null)
+                if (!_shippingSettings.AllowPickupInStore || pickupPoint == null)
                 {
                     var shippingAddress = customer.ShippingAddressId.HasValue
-                        ? await vs.GetCustomerShippingAddressAsync(customer)
+                        ? await _customerService.GetCustomerShippingAddressAsync(customer)
                         : null;
                     if (shippingAddress == null || !CommonHelper.IsValidEmail(shippingAddress.Email) ||
-                        !(await vu.GetCountryByAddressAsync(shippingAddress))?.AllowsShipping == true)
-                        warnings.Add(await wa.GetResourceAsync("Swish.Checkout.ShippingNotAvailable"));
+                        !(await _countryService.GetCountryByAddressAsync(shippingAddress))?.AllowsShipping == true)
+                        warnings.Add(await _localizationService.GetResourceAsync("Swish.Checkout.ShippingNotAvailable"));
                 }
             }
 
@@ -129,10 +129,10 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
             var settings = await LoadSettingsAsync(order.StoreId);
             var amount = await OrderTotalInSekAsync(order);
 
-            return await CreatePendingInternalAsync(
-                settings, CreateOrderMode.BeforePayment,
-                order.OrderGuid, customer, order.StoreId,
-                amount, order.CustomOrderNumber, payerAlias, order);
+            return await CreatePendingPaymentAsync(
+                settings, amount, payerAlias,
+                order.CustomOrderNumber, order.OrderGuid, CreateOrderMode.BeforePayment,
+                order.StoreId, customer, order);
         }
 
         /// <summary>Creates a payment request for a cart that has no order yet.</summary>
@@ -144,19 +144,19 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
             string payerAlias)
         {
             if (cart == null || !cart.Any())
-                throw new NopException(await wa.GetResourceAsync("Swish.Checkout.CartEmpty"));
+                throw new NopException(await _localizationService.GetResourceAsync("Swish.Checkout.CartEmpty"));
 
             var settings = await LoadSettingsAsync(store.Id);
             var amount = await CartTotalInSekAsync(cart);
             if (!amount.HasValue)
-                throw new NopException(await wa.GetResourceAsync("Swish.Checkout.CartTotalNotAvailable"));
+                throw new NopException(await _localizationService.GetResourceAsync("Swish.Checkout.CartTotalNotAvailable"));
 
             var swishOrderId = orderGuid.ToString("N").Substring(0, 8).ToUpperInvariant();
 
-            return await CreatePendingInternalAsync(
-                settings, CreateOrderMode.AfterPayment,
-                orderGuid, customer, store.Id,
-                amount.Value, swishOrderId, payerAlias, null);
+            return await CreatePendingPaymentAsync(
+                settings, amount.Value, payerAlias,
+                swishOrderId, orderGuid, CreateOrderMode.AfterPayment,
+                store.Id, customer, null);
         }
 
         #endregion
@@ -222,12 +222,12 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
                 var canReuse = liveStatus != null
                     && SwishStatus.IsCreated(liveStatus.Status)
                     && DateTime.UtcNow < pending.ExpiresOnUtc
-                    && AliasEquals(pending.PayerAlias, payerAlias);
+                    && SameMessage(pending.PayerAlias, payerAlias);
 
                 if (!forceNew && canReuse)
                 {
-                    if (y)
-                        await Log($"EnsureSwishPayment REUSE {pending.Id} OrderGuid={orderGuid} Status={liveStatus.Status}");
+                    if (_showDebugInfo)
+                        await LogAsync($"EnsureSwishPayment REUSE {pending.Id} OrderGuid={orderGuid} Status={liveStatus.Status}");
                     return pending;
                 }
 
@@ -247,18 +247,18 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
                 // Pending belongs to a different order GUID that is still non-final — cancel it.
                 try
                 {
-                    var previousOrder = await vv.GetOrderByGuidAsync(pending.OrderGuid);
+                    var previousOrder = await _orderService.GetOrderByGuidAsync(pending.OrderGuid);
                     var cancelled     = await CancelAsync(pending, previousOrder, "Replaced by newer Swish attempt");
                     if (cancelled != null && SwishStatus.IsPaid(cancelled.Status) && previousOrder == null)
                     {
-                        await wh.ErrorAsync(
+                        await _logger.ErrorAsync(
                             $"Swish: abandoned payment {pending.Id} was paid for OrderGuid={pending.OrderGuid} " +
                             $"with no order saved. CustomerId={customer?.Id}.");
                     }
                 }
                 catch (Exception ex)
                 {
-                    await Log($"Swish: cancel previous pending {pending.Id} failed: {ex.Message}");
+                    await LogAsync($"Swish: cancel previous pending {pending.Id} failed: {ex.Message}");
                 }
             }
 
@@ -266,7 +266,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
             if (order != null)
                 return await CreatePaymentRequestForOrderAsync(order, customer, store, payerAlias);
 
-            var cart = await vx.GetShoppingCartAsync(
+            var cart = await _shoppingCartService.GetShoppingCartAsync(
                 customer, ShoppingCartType.ShoppingCart, store.Id);
             return await CreatePaymentRequestForCartAsync(cart, customer, store, orderGuid, payerAlias);
         }
@@ -284,11 +284,11 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
                 return null;
 
             // Throttle check
-            var cacheKey = PrepareCacheKey(
+            var cacheKey = ToCacheKey(
                 SwishDefaults.StatusCacheKey, pending.Id.ToUpperInvariant(), 10);
 
             StatusEntry cached = null;
-            var prevJson = await wd.GetAsync<string>(cacheKey, (string)null);
+            var prevJson = await _staticCacheManager.GetAsync<string>(cacheKey, (string)null);
             if (!string.IsNullOrWhiteSpace(prevJson))
             {
                 try { cached = Newtonsoft.Json.JsonConvert.DeserializeObject<StatusEntry>(prevJson); }
@@ -310,7 +310,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
 
             try
             {
-                payment = await vq.GetPaymentRequestAsync(pending.Id, settings);
+                payment = await _apiClient.GetPaymentRequestAsync(pending.Id, settings);
             }
             catch (SwishException ex) when (ex.IsRateLimited && cached?.Payment != null)
             {
@@ -318,7 +318,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
             }
 
             // Cache the fresh response
-            await wd.SetAsync(cacheKey, Newtonsoft.Json.JsonConvert.SerializeObject(
+            await _staticCacheManager.SetAsync(cacheKey, Newtonsoft.Json.JsonConvert.SerializeObject(
                 new StatusEntry { FetchedUtc = DateTime.UtcNow, Payment = payment }));
 
             // Persist changed status to DB
@@ -329,10 +329,10 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
                 pending.LastStatus = status;
                 pending.LastErrorCode = payment.ErrorCode;
                 pending.LastCheckedUtc = DateTime.UtcNow;
-                await UpdatePendingRecordAsync(pending);
+                await RestorePendingAsync(pending);
 
-                if (y)
-                    await Log($"SwishStatus {pending.Id} OrderGuid={pending.OrderGuid} Status={status} ErrorCode={payment.ErrorCode} ErrorMessage={payment.ErrorMessage}");
+                if (_showDebugInfo)
+                    await LogAsync($"SwishStatus {pending.Id} OrderGuid={pending.OrderGuid} Status={status} ErrorCode={payment.ErrorCode} ErrorMessage={payment.ErrorMessage}");
             }
 
             return payment;
@@ -342,7 +342,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
         public virtual async Task<SwishPaymentRequest> GetPaymentRequestAsync(string id, int storeId)
         {
             var settings = await LoadSettingsAsync(storeId);
-            return await vq.GetPaymentRequestAsync(id, settings);
+            return await _apiClient.GetPaymentRequestAsync(id, settings);
         }
 
         #endregion

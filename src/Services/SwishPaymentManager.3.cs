@@ -23,19 +23,19 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             return null;
 
         var settings = await LoadSettingsAsync(pending.StoreId);
-        var payment = await vq.CancelPaymentRequestAsync(pending.Id, settings);
+        var payment = await _apiClient.CancelPaymentRequestAsync(pending.Id, settings);
 
-        await wd.SetAsync(
-            d(SwishDefaults.StatusCacheKey, pending.Id.ToUpperInvariant(), 10),
+        await _staticCacheManager.SetAsync(
+            ToCacheKey(SwishDefaults.StatusCacheKey, pending.Id.ToUpperInvariant(), 10),
             JsonConvert.SerializeObject(new SwishPaymentManager.StatusEntry { FetchedUtc = DateTime.UtcNow, Payment = payment }));
 
         pending.LastStatus = SwishStatus.Normalize(payment?.Status);
         pending.LastErrorCode = payment?.ErrorCode;
         pending.LastCheckedUtc = DateTime.UtcNow;
-        await i(pending);
+        await RestorePendingAsync(pending);
 
-        if (this.y)
-            await this.a($"Cancelled payment request {pending.Id} for order {pending.OrderGuid}; reason={reason}; returned status {payment?.Status}.");
+        if (this._showDebugInfo)
+            await this.LogAsync($"Cancelled payment request {pending.Id} for order {pending.OrderGuid}; reason={reason}; returned status {payment?.Status}.");
 
         if (order != null && payment != null)
         {
@@ -54,15 +54,15 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         if (orderGuid == Guid.Empty)
             return null;
 
-        var order = await vv.GetOrderByGuidAsync(orderGuid);
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
 
         for (var i = 0; order == null && i < SwishDefaults.OrderLookupRetries; i++)
         {
             await Task.Delay(SwishDefaults.OrderLookupDelayMs);
-            order = await vv.GetOrderByGuidAsync(orderGuid);
+            order = await _orderService.GetOrderByGuidAsync(orderGuid);
         }
 
-        return order == null ? null : await vv.GetOrderByIdAsync(order.Id);
+        return order == null ? null : await _orderService.GetOrderByIdAsync(order.Id);
     }
 
     /// <inheritdoc />
@@ -71,16 +71,16 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         if (pending == null || string.IsNullOrWhiteSpace(pending.Token))
             return null;
 
-        var cacheKey = d(SwishDefaults.QrCacheKey, pending.Token.Trim(), SwishDefaults.QrCacheMinutes);
+        var cacheKey = ToCacheKey(SwishDefaults.QrCacheKey, pending.Token.Trim(), SwishDefaults.QrCacheMinutes);
 
-        var base64 = await wd.GetAsync<string>(cacheKey, (string)null);
+        var base64 = await _staticCacheManager.GetAsync<string>(cacheKey, (string)null);
         if (!string.IsNullOrWhiteSpace(base64))
             return Convert.FromBase64String(base64);
 
         var settings = await LoadSettingsAsync(pending.StoreId);
-        var png = await vq.GetQrCodeAsync(pending.Token, string.Empty, SwishDefaults.QrSize, settings);
+        var png = await _apiClient.GetQrCodeAsync(pending.Token, string.Empty, SwishDefaults.QrSize, settings);
 
-        await wd.SetAsync(cacheKey, Convert.ToBase64String(png));
+        await _staticCacheManager.SetAsync(cacheKey, Convert.ToBase64String(png));
 
         return png;
     }
@@ -100,29 +100,29 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         if (!SwishUuid.IsValid(refundId))
             return;
 
-        var entry = await j(refundId);
+        var entry = await GetRefundEntryAsync(refundId);
 
         Order order = null;
         if (entry != null && entry.OrderId > 0)
-            order = await vv.GetOrderByIdAsync(entry.OrderId);
+            order = await _orderService.GetOrderByIdAsync(entry.OrderId);
 
         if (order == null && !string.IsNullOrWhiteSpace(posted?.PayerPaymentReference))
         {
-            var candidate = await vv.GetOrderByCustomOrderNumberAsync(posted.PayerPaymentReference.Trim());
+            var candidate = await _orderService.GetOrderByCustomOrderNumberAsync(posted.PayerPaymentReference.Trim());
             if (candidate != null && string.Equals(candidate.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
                 order = candidate;
         }
 
         if (entry == null && order == null)
         {
-            await this.a($"Refund callback {refundId} ignored: no refund entry and no order for reference {posted?.PayerPaymentReference}.");
+            await this.LogAsync($"Refund callback {refundId} ignored: no refund entry and no order for reference {posted?.PayerPaymentReference}.");
             return;
         }
 
         if (!string.IsNullOrWhiteSpace(entry?.CallbackIdentifier) && !string.IsNullOrWhiteSpace(callbackIdentifier)
             && !string.Equals(entry.CallbackIdentifier, callbackIdentifier.Trim(), StringComparison.Ordinal))
         {
-            await wh.WarningAsync("Refund callback " + refundId + " rejected: callback identifier does not match.");
+            await _logger.WarningAsync("Refund callback " + refundId + " rejected: callback identifier does not match.");
             return;
         }
 
@@ -131,24 +131,24 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             settings = await LoadSettingsAsync(order.StoreId);
 
         if (settings == null)
-            settings = await m(posted?.PayerAlias);
+            settings = await GetSwishPaymentSettingsForPayeeAliasAsync(posted?.PayerAlias);
 
         if (settings == null)
         {
-            var store = await wf.GetCurrentStoreAsync();
+            var store = await _storeContext.GetCurrentStoreAsync();
             settings = await LoadSettingsAsync(store.Id);
         }
 
-        var refund = await vq.GetRefundAsync(refundId, settings);
+        var refund = await _apiClient.GetRefundAsync(refundId, settings);
         var status = SwishStatus.Normalize(refund.Status);
-        var statusKey = f(refund.Status, refund.ErrorCode);
+        var statusKey = BuildStatusKey(refund.Status, refund.ErrorCode);
 
-        if (this.y)
-            await this.a($"Refund callback {refundId}: status {statusKey}, order {order?.Id}, amount {refund.Amount}.");
+        if (this._showDebugInfo)
+            await this.LogAsync($"Refund callback {refundId}: status {statusKey}, order {order?.Id}, amount {refund.Amount}.");
 
         if (order == null)
         {
-            await this.a($"Refund callback {refundId}: no order found for reference {refund.PayerPaymentReference}.");
+            await this.LogAsync($"Refund callback {refundId}: no order found for reference {refund.PayerPaymentReference}.");
             return;
         }
 
@@ -156,16 +156,16 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         {
             var referenceMatches = !string.IsNullOrWhiteSpace(order.CaptureTransactionId)
                 && string.Equals((refund.OriginalPaymentReference ?? string.Empty).Trim(), order.CaptureTransactionId.Trim(), StringComparison.OrdinalIgnoreCase);
-            var aliasMatches = b(refund.PayerAlias).Length > 0 && string.Equals(b(refund.PayerAlias), b(settings.PayeeAlias), StringComparison.Ordinal);
+            var aliasMatches = NormalizeDigits(refund.PayerAlias).Length > 0 && string.Equals(NormalizeDigits(refund.PayerAlias), NormalizeDigits(settings.PayeeAlias), StringComparison.Ordinal);
 
             if (!referenceMatches || !aliasMatches)
             {
-                await this.a($"Refund callback {refundId} does not match order {order.Id}; the callback was ignored.");
+                await this.LogAsync($"Refund callback {refundId} does not match order {order.Id}; the callback was ignored.");
                 return;
             }
         }
 
-        if (!await l(refundId, statusKey))
+        if (!await IsRefundCallbackStatusRegisteredAsync(refundId, statusKey))
             return;
 
         var note = $"Swish refund {refundId} status {status}, amount {(refund.Amount.HasValue ? SwishTextHelper.FormatAmount(refund.Amount.Value) : "")}.";
@@ -202,9 +202,9 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             return;
 
         if (error)
-            await wh.ErrorAsync(note);
+            await _logger.ErrorAsync(note);
 
-        await vv.InsertOrderNoteAsync(new OrderNote
+        await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = order.Id,
             Note = note,
@@ -220,17 +220,17 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
         switch (code.ToUpperInvariant())
         {
-            case SwishErrorCode.RequestTimeout:
+            case SwishErrorCodes.RequestTimeout:
                 return $"  {SwishEnumerationHelper.Tr("Swish.Refund.Detail.RequestTimeout")} {exception.Message}";
-            case SwishErrorCode.DailyQuotaExceeded:
+            case SwishErrorCodes.DailyQuotaExceeded:
                 return $"  {SwishEnumerationHelper.Tr("Swish.Refund.Detail.DailyQuotaExceeded")} {exception.Message}";
-            case SwishErrorCode.AlreadyReversed:
+            case SwishErrorCodes.AlreadyReversed:
                 return $"  {SwishEnumerationHelper.Tr("Swish.Refund.Detail.AlreadyReversed")} {exception.Message}";
-            case SwishErrorCode.InternalError:
+            case SwishErrorCodes.InternalError:
                 return $"  {SwishEnumerationHelper.Tr("Swish.Refund.Detail.InternalError")} {exception.Message}";
-            case SwishErrorCode.ValidationError:
+            case SwishErrorCodes.ValidationError:
                 return $"  {SwishEnumerationHelper.Tr("Swish.Refund.Detail.ValidationError")}{(string.IsNullOrWhiteSpace(additional) ? "" : $" ({additional})")} {exception.Message}";
-            case SwishErrorCode.EndUserError:
+            case SwishErrorCodes.EndUserError:
                 return $"  {SwishEnumerationHelper.Tr("Swish.Refund.Detail.EndUserError")} {exception.Message}";
 
             default:

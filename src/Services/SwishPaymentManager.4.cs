@@ -40,7 +40,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
 
             // Only trimmed, non-blank input reaches PhoneNumberType, and its result is returned
             // unchanged.
-            return await PhoneNumberType(input);
+            return await NormalizePhoneAsync(input, customer);
         }
 
         private sealed class StatusEntry
@@ -56,7 +56,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
             public DateTime FetchedUtc { get; set; }
         }
 
-        private sealed class RefundEntry
+        public sealed class RefundEntry
         {
             [JsonProperty("orderId")]
             public int OrderId { get; set; }
@@ -69,6 +69,9 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
 
             [JsonProperty("booked")]
             public bool Booked { get; set; }
+
+            [JsonProperty("notifiedStatusKey")]
+            public string NotifiedStatusKey { get; set; }
         }
     }
 }

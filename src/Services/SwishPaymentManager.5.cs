@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Payments.SwishPayment.Data;
 using MelveVo.Plugin.Payments.SwishPayment.Domain;
 using MelveVo.Plugin.Payments.SwishPayment.Domain.Api;
 using MelveVo.Plugin.Payments.SwishPayment.Helpers;
@@ -16,9 +15,7 @@ using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
-using Nop.Services.Shipping;
 using Nop.Services.Stores;
-using Nop.Services.Tax;
 using System.Text;
 
 namespace MelveVo.Plugin.Payments.SwishPayment.Services;
@@ -31,7 +28,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
     /// <summary>
     /// Synchronizes a Swish payment result with its order.
     /// </summary>
-    public async Task SyncPaymentAsync(SwishPaymentRequest payment, Order order)
+    public async Task CheckPaymentAsync(SwishPaymentRequest payment, Order order)
     {
         if (payment == null || order == null || !SwishUuid.IsValid(payment.Id))
             return;
@@ -47,12 +44,12 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             return;
 
         var normalizedStatus = SwishStatus.Normalize(payment.Status);
-        var transactionResult = BuildOrderTransactionResult(payment.Status, payment.ErrorCode);
+        var transactionResult = BuildStatusKey(payment.Status, payment.ErrorCode);
 
         // Ignore duplicate/stale Swish payment IDs.
         if (!string.IsNullOrWhiteSpace(order.AuthorizationTransactionId) && !string.Equals(order.AuthorizationTransactionId, payment.Id, StringComparison.OrdinalIgnoreCase))
         {
-            if (_debugLogging)
+            if (_showDebugInfo)
                 await LogDebugAsync($"[Swish Sync] Ignored Swish payment {payment.Id} with status {transactionResult} for order {order.Id}. Order already has authorization transaction {order.AuthorizationTransactionId}.");
 
             if (SwishStatus.IsPaid(normalizedStatus))
@@ -75,7 +72,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             // Do not attach
             if (!SwishStatus.IsPaid(normalizedStatus))
             {
-                if (_debugLogging)
+                if (_showDebugInfo)
                     await LogDebugAsync($"[Swish Sync] Ignored Swish payment {payment.Id} with status {transactionResult} for order {order.Id}. Order has no authorization transaction (pending flag). Waiting for success status (PAID).");
 
                 return;
@@ -105,7 +102,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         if (wasOrphanTransaction)
             await _orderService.UpdateOrderAsync(order);
 
-        if (_debugLogging)
+        if (_showDebugInfo)
             await LogDebugAsync($"[Swish Sync] Order {order.Id} authorization transaction updated. PaymentStatus: {order.PaymentStatus}, PaymentId: {payment.Id}, Transaction result: {transactionResult}, Previous transaction result: {oldResult}");
 
         if (resultChanged)
@@ -140,7 +137,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
             if (_orderProcessingService.CanMarkOrderAsPaid(order))
             {
-                await ApplyPaymentTransferAsync(payment, order);
+                await ValidateAmountAsync(payment, order);
 
                 order.CaptureTransactionId = payment.PaymentReference;
                 order.CaptureTransactionResult = $"Status: Completed {payment.DatePaid:O}".TrimEnd();
@@ -150,7 +147,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
                 await _orderProcessingService.MarkOrderAsPaidAsync(order);
             }
 
-            await SavePayByAsync(SwishDefaults.PayByValue, order);
+            await MarkOrderPaidAsync(order, SwishDefaults.PayByValue);
 
             var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
 

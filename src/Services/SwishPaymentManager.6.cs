@@ -45,21 +45,21 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         decimal amount, string payerAlias, string orderNumber, Guid orderGuid, CreateOrderMode mode,
         int storeId, Customer customer, Nop.Core.Domain.Orders.Order order)
     {
-        ApplySettings(settings);
+        EnsureConfigured(settings);
 
-        amount = RoundAmount(amount);
+        amount = RoundMoney(amount);
         if (amount < SwishDefaults.MinAmount)
-            throw new SwishException("AMOUNT_TOO_SMALL", await m_locales.GetResourceAsync("Plugins.Payments.SwishPayment.Errors.BelowMinAmount"));
+            throw new SwishException("AMOUNT_TOO_SMALL", await _localizationService.GetResourceAsync("Plugins.Payments.SwishPayment.Errors.BelowMinAmount"));
         if (amount > SwishDefaults.MaxAmount)
             throw new SwishException("AMOUNT_TOO_LARGE", "Amount " + SwishTextHelper.FormatAmount(amount) + " exceeds Swish's single-order limit.");
 
         payerAlias = string.IsNullOrWhiteSpace(payerAlias) ? null : payerAlias.Trim();
         if (payerAlias != null && !SwishPhoneHelper.IsValid(payerAlias))
-            throw new SwishException("INVALID_PAYER_ALIAS", await m_locales.GetResourceAsync("Plugins.Payments.SwishPayment.Errors.InvalidPhoneNumber"));
+            throw new SwishException("INVALID_PAYER_ALIAS", await _localizationService.GetResourceAsync("Plugins.Payments.SwishPayment.Errors.InvalidPhoneNumber"));
 
         var request = new SwishCreatePaymentRequest
         {
-            PayeeAlias = NormalizePayeeAlias(settings.PayeeAlias),
+            PayeeAlias = NormalizeDigits(settings.PayeeAlias),
             Amount = SwishTextHelper.FormatAmount(amount),
             Currency = SwishDefaults.Currency,
             CallbackUrl = GetCallbackUrl(settings),
@@ -74,14 +74,14 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         string paymentRequestToken;
         try
         {
-            (paymentRequestId, paymentRequestToken) = await m_swishPaymentApiClient.CreatePaymentRequestAsync(instructionUuid, request, settings);
+            (paymentRequestId, paymentRequestToken) = await _apiClient.CreatePaymentRequestAsync(instructionUuid, request, settings);
         }
         catch (SwishException ex) when (ex.HasCode("ERROR_DUPLICATE_OPERATION"))
         {
             // The same order can only be created once per instruction uuid. If Swish says the uuid already
             // exists, retry with a fresh one.
             instructionUuid = SwishUuid.NewInstructionUuid();
-            (paymentRequestId, paymentRequestToken) = await m_swishPaymentApiClient.CreatePaymentRequestAsync(instructionUuid, request, settings);
+            (paymentRequestId, paymentRequestToken) = await _apiClient.CreatePaymentRequestAsync(instructionUuid, request, settings);
         }
 
         var now = DateTime.UtcNow;
@@ -108,12 +108,12 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         var payerMask = payerAlias == null ? "(customer's device)" : $"number {SwishPhoneHelper.Mask(payerAlias)}";
         if (order != null)
         {
-            order = await m_orderService.GetOrderByIdAsync(order.Id);
+            order = await _orderService.GetOrderByIdAsync(order.Id);
             order.AuthorizationTransactionId = paymentRequestId;
             order.AuthorizationTransactionResult = "CREATED";
             order.AuthorizationTransactionCode = request.CallbackIdentifier;
 
-            await m_orderService.UpdateOrderAsync(order);
+            await _orderService.UpdateOrderAsync(order);
 
             await SaveOrderNoteAsync(order,
                 $"Swish payment request created (id {paymentRequestId}, amount {request.Amount}, payer {payerMask}), " +
@@ -121,11 +121,11 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         }
         else if (customer != null)
         {
-            await m_genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
+            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
                 PluginLog.SystemName, storeId);
         }
 
-        if (m_debugMode)
+        if (_showDebugInfo)
         {
             await LogDebugAsync(
                 $"Created Swish payment request {paymentRequestId}, mode={mode}, orderGuid={orderGuid}, orderId={order?.Id}, " +
@@ -147,8 +147,8 @@ public partial class SwishPaymentManager : ISwishPaymentManager
     /// <returns>Refund entry, or <see langword="null"/> if the refund id is unknown</returns>
     public async Task<RefundEntry> GetRefundEntryAsync(string refundId)
     {
-        var json = await m_cacheManager.GetAsync<string>(
-            PrepareCacheKey(SwishDefaults.RefundCacheKey, refundId.ToUpperInvariant(), SwishDefaults.PaymentCacheMinutes),
+        var json = await _staticCacheManager.GetAsync<string>(
+            ToCacheKey(SwishDefaults.RefundCacheKey, refundId.ToUpperInvariant(), SwishDefaults.PaymentCacheMinutes),
             (string)null);
 
         if (string.IsNullOrWhiteSpace(json))
@@ -170,14 +170,14 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
     public async Task<SwishPaymentSettings> GetSwishPaymentSettingsForPayeeAliasAsync(string payeeAlias)
     {
-        var normalizedPayeeAlias = NormalizePayeeAlias(payeeAlias);
+        var normalizedPayeeAlias = NormalizeDigits(payeeAlias);
         if (normalizedPayeeAlias.Length == 0)
             return null;
 
-        foreach (var store in await m_storeService.GetAllStoresAsync())
+        foreach (var store in await _storeService.GetAllStoresAsync())
         {
             var settings = await LoadSettingsAsync(store.Id);
-            var currentPayeeAlias = NormalizePayeeAlias(settings.PayeeAlias);
+            var currentPayeeAlias = NormalizeDigits(settings.PayeeAlias);
 
             if (string.Equals(currentPayeeAlias, normalizedPayeeAlias, StringComparison.Ordinal))
                 return settings;
@@ -190,6 +190,6 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
     private async Task<Currency> GetPrimaryCurrencyAsync()
     {
-        return await m_currencyService.GetCurrencyByIdAsync(m_currencySettings.PrimaryStoreCurrencyId);
+        return await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
     }
 }

@@ -3,7 +3,6 @@
  * per refund id in the static cache so that a repeated status can be told apart from a new one.
  */
 using MelveVo.Plugin.Payments.SwishPayment.Models;
-using MelveVo.Plugin.Payments.SwishPayment.Models.Swish;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using System;
@@ -26,8 +25,8 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
         private async Task LogDebugAsync(string message)
         {
             // Nothing is logged if verbose logging is off or no logger is set.
-            if (!_useVerboseLogging || _logger == null) return;
-            await _logger.LogMessageAsync(message);
+            if (!_showDebugInfo || _zendatraLogger == null) return;
+            await _zendatraLogger.LogMessageAsync(message);
         }
 
         /// <summary>
@@ -42,7 +41,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
         {
             // Upper-casing the id makes "abc" and "ABC" share one entry; a null refundId throws
             // here.
-            var cacheKey = CreateStatusCacheKey(SwishDefaults.RefundStatusCacheKey, refundId.ToUpperInvariant(), SwishDefaults.PaymentCacheMinutes);
+            var cacheKey = ToCacheKey(SwishDefaults.RefundStatusCacheKey, refundId.ToUpperInvariant(), SwishDefaults.PaymentCacheMinutes);
             var existingStatus = await _staticCacheManager.GetAsync(cacheKey, (string)null);
 
             // For example, stored "PAID" and incoming "paid" match, so the method returns false

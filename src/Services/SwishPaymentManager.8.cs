@@ -10,7 +10,6 @@ using Nop.Services.Localization;
 using Nop.Services.Payments;
 using Nop.Services.Security;
 using MelveVo.Plugin.Payments.SwishPayment.Domain.Api;
-using MelveVo.Plugin.Payments.SwishPayment.Domain.Configuration;
 using MelveVo.Plugin.Payments.SwishPayment.Helpers;
 
 namespace MelveVo.Plugin.Payments.SwishPayment.Services;
@@ -54,13 +53,13 @@ public partial class SwishPaymentManager : ISwishPaymentManager
                     return pr;
                 }
 
-                EnsureRefundPayeePaymentReferenceAllowed(settings);
+                EnsureConfigured(settings);
 
                 var refundRequest = new SwishCreateRefundRequest
                 {
                     OriginalPaymentReference = order.CaptureTransactionId.Trim(),
                     CallbackUrl = GetRefundCallbackUrl(settings),
-                    PayerAlias = NormalizeMerchantAlias(settings.PayeeAlias),
+                    PayerAlias = NormalizeDigits(settings.PayeeAlias),
                     Amount = SwishTextHelper.FormatAmount(refundAmount),
                     Currency = SwishDefaults.Currency,
                     PayerPaymentReference = SwishTextHelper.SanitizeReference(order.CustomOrderNumber),
@@ -113,12 +112,12 @@ public partial class SwishPaymentManager : ISwishPaymentManager
                 }
 
                 var normalized = SwishStatus.Normalize(refund?.Status);
-                if (LoggingEnabled)
+                if (_showDebugInfo)
                     await LogAsync($"Refund {order.Id} {location} {refundRequest.Amount} {normalized} {refund?.ErrorCode}");
 
                 if (SwishRefundStatus.IsError(normalized))
                 {
-                    await InvalidateRefundLocationAsync(location, GetRefundFailureStatus(normalized, refund.ErrorCode));
+                    await IsRefundCallbackStatusRegisteredAsync(location, BuildStatusKey(normalized, refund.ErrorCode));
 
                     var refundError = $"Swish refund [{location}] {refund.ErrorCode}: {refund.ErrorMessage} {refund.AdditionalInformation}".TrimEnd();
                     await SaveOrderNoteAsync(order, refundError);
@@ -149,19 +148,19 @@ public partial class SwishPaymentManager : ISwishPaymentManager
                         note.Append($" {refundPaymentRequest.AmountToRefund:0.00} {primaryCurrency.CurrencyCode}.");
                 }
 
-                await InvalidateRefundLocationAsync(location, normalized);
+                await IsRefundCallbackStatusRegisteredAsync(location, normalized);
 
                 await SaveOrderNoteAsync(order, note.ToString());
             }
             catch (SwishException ex)
             {
-                if (LoggingEnabled)
+                if (_showDebugInfo)
                     await LogAsync($"Refund error {order.Id} {ex.Message}");
-                pr.AddError(FormatRefundSubmissionError(ex));
+                pr.AddError(RefundErrorDetails(ex));
             }
             catch (Exception ex)
             {
-                if (LoggingEnabled)
+                if (_showDebugInfo)
                     await LogAsync($"Refund error {order.Id} {ex.Message}");
                 pr.AddError(ex.InnerException != null ? ex.InnerException.Message : ex.Message);
             }

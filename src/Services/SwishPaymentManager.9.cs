@@ -46,7 +46,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             return;
 
         await this._staticCacheManager.SetAsync(
-            PrepareCacheKey(
+            ToCacheKey(
                 SwishDefaults.PaymentCacheKey,
                 pending.Id.ToUpperInvariant(),
                 SwishDefaults.PaymentCacheMinutes),
@@ -59,7 +59,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
     public async Task SaveRefundEntryAsync(string refundId, RefundEntry entry)
     {
         await this._staticCacheManager.SetAsync(
-            PrepareCacheKey(
+            ToCacheKey(
                 SwishDefaults.RefundCacheKey,
                 refundId.ToUpperInvariant(),
                 SwishDefaults.PaymentCacheMinutes),
@@ -79,7 +79,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         var customValueKey = await this._localizationService.GetResourceAsync("Nop.PaymentMethodRequestParameter.CustomerDevice");
 
         if (string.IsNullOrWhiteSpace(customValueKey))
-            customValueKey = SwishDefaults.SystemName;
+            customValueKey = PluginLog.SystemName;
 
         if (customValues.ContainsKey(customValueKey!))
             return;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Payments.SwishPayment.Data;
 using MelveVo.Plugin.Payments.SwishPayment.Domain;
 using MelveVo.Plugin.Payments.SwishPayment.Domain.Api;
 using MelveVo.Plugin.Payments.SwishPayment.Helpers;
@@ -148,7 +147,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         string errorCode)
     {
         string key = SwishStatus.Normalize(status);
-        if (SwishStatus.Is(key, SwishDefaults.Error)
+        if (SwishStatus.Is(key, SwishStatus.Error)
             && !string.IsNullOrWhiteSpace(errorCode))
         {
             key += ":" + errorCode.Trim().ToUpperInvariant();
@@ -215,81 +214,6 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         }
     }
 
-    private async Task<SwishPendingPayment> CreateOrderPaymentAsync(
-        SwishPaymentSettings settings,
-        CreateOrderMode mode,
-        Guid orderGuid,
-        Customer customer,
-        int storeId,
-        decimal amount,
-        string orderNumber,
-        string payerAlias,
-        Order order)
-    {
-        string currencyCode = mode == CreateOrderMode.Checkout ? null : SwishDefaults.Currency;
-        var request = new SwishPaymentRequest
-        {
-            ID = Guid.NewGuid().ToString("N").ToUpperInvariant(),
-            OrderID = orderNumber,
-            PayeePaymentReference = orderNumber,
-            PayerAlias = NormalizeDigits(payerAlias),
-            PayeeAlias = NormalizeDigits(settings.PayeeAlias),
-            Amount = RoundMoney(amount).ToString("0.0#"),
-            CurrencyCode = currencyCode,
-            Message = BuildMessage(settings, orderNumber),
-            CallbackUrl = GetCallbackUrl(settings),
-        };
-
-        Task orderTask = CreateOrderAsync(request, order);
-        Task methodTask = SaveOrderPaymentMethodAsync(currencyCode, order);
-        await Task.WhenAll(orderTask, methodTask);
-
-        var pending = new SwishPendingPayment
-        {
-            PaymentId = request.ID.ToUpperInvariant(),
-            OrderGuid = orderGuid,
-            CustomerId = customer?.Id ?? 0,
-            StoreId = storeId,
-            Amount = RoundMoney(amount),
-            OrderNumber = orderNumber,
-            CreatedOnUtc = DateTime.UtcNow,
-        };
-
-        await CachePendingAsync(pending);
-        return pending;
-    }
-
-    private async Task CreateOrderAsync(SwishPaymentRequest payment, Order order)
-    {
-        SwishCreateOrderResult result = await _apiClient.CreatePaymentAsync(payment);
-        if (result == null || !result.IsSuccess)
-        {
-            throw new SwishException(
-                result?.NormalizedError
-                    ?? "We could not create your Swish payment right now. Please choose another payment method or try again.");
-        }
-
-        await LogAsync(string.Format("Swish payment {0} created for {1}.", payment.ID, payment.PayeePaymentReference));
-    }
-
-    private async Task SaveOrderPaymentMethodAsync(
-        string currencyCode,
-        Order order)
-    {
-        if (currencyCode == null)
-        {
-            return;
-        }
-
-        order.CustomerCurrencyCode = currencyCode;
-        if (string.IsNullOrWhiteSpace(currencyCode))
-        {
-            order.CurrencyRate = decimal.Zero;
-        }
-        order.PaymentMethodSystemName = SwishDefaults.SystemName;
-        await _orderService.UpdateOrderAsync(order);
-    }
-
     private async Task CachePendingAsync(SwishPendingPayment pending)
     {
         if (pending == null)
@@ -300,41 +224,9 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         await _staticCacheManager.SetAsync(
             ToCacheKey(
                 SwishDefaults.PaymentCacheKey,
-                pending.PaymentId,
+                pending.Id,
                 SwishDefaults.PaymentCacheMinutes),
             JsonConvert.SerializeObject(pending));
-    }
-
-    private async Task<RefundEntry> GetRefundEntryAsync(string refundId)
-    {
-        string json = await _staticCacheManager.GetAsync<string>(
-            ToCacheKey(SwishDefaults.RefundCacheKey, refundId, SwishDefaults.RefundCacheMinutes),
-            default(string));
-        if (string.IsNullOrWhiteSpace(json))
-        {
-            return null;
-        }
-
-        try
-        {
-            return JsonConvert.DeserializeObject<RefundEntry>(json);
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
-    private async Task SaveRefundEntryAsync(string refundId, RefundEntry entry)
-    {
-        if (entry == null)
-        {
-            return;
-        }
-
-        await _staticCacheManager.SetAsync(
-            ToCacheKey(SwishDefaults.RefundCacheKey, refundId, SwishDefaults.RefundCacheMinutes),
-            JsonConvert.SerializeObject(entry));
     }
 
     private async Task<bool> TryMarkRefundStatusNotifiedAsync(
@@ -411,7 +303,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
     public virtual async Task<decimal> ToSekAsync(decimal primaryAmount)
     {
-        Currency fallbackCurrency = await GetSekPaymentCurrencyAsync();
+        Currency fallbackCurrency = await GetPrimaryCurrencyAsync();
         if (fallbackCurrency != null
             && SwishStatus.Is(fallbackCurrency.CurrencyCode, SwishDefaults.Currency))
         {
@@ -436,7 +328,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
     public virtual async Task<decimal> OrderAmountInSekAsync(decimal primaryAmount, Order order)
     {
-        Currency fallbackCurrency = await GetSekPaymentCurrencyAsync();
+        Currency fallbackCurrency = await GetPrimaryCurrencyAsync();
         if (fallbackCurrency != null
             && SwishStatus.Is(fallbackCurrency.CurrencyCode, SwishDefaults.Currency))
         {
