@@ -1,4 +1,3 @@
-using System.Text;
 using Nop.Core.Infrastructure;
 
 namespace MelveVo.Plugin.Payments.SwishPayment;
@@ -25,7 +24,7 @@ public class ZENDATRALogger
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_logFilePath)!);
-            await File.AppendAllTextAsync(_logFilePath, $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss.fff} {message}{Environment.NewLine}", Encoding.UTF8);
+            await File.AppendAllTextAsync(_logFilePath, $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss.fff} {message}{Environment.NewLine}");
         }
         finally
         {

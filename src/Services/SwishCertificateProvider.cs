@@ -193,7 +193,7 @@ public class SwishCertificateProvider : ISwishCertificateProvider
         else if (extension is ".p12" or ".pfx")
             certificates = OpenPkcs12(fileBytes, password, X509KeyStorageFlags.EphemeralKeySet);
         else
-            throw new SwishException("Upload a .p12/.pfx file with its password, or a certificate (PEM or DER) with its PEM private key.");
+            throw new SwishException("No private key: upload the certificate with its private key file (PEM), or a .p12/.pfx file with its password.");
 
         var leaf = certificates.FirstOrDefault(c => c.HasPrivateKey)
             ?? throw new SwishException("The certificate file holds no private key: upload the .p12/.pfx with its key, or the certificate with its key file.");
