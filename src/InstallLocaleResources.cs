@@ -170,6 +170,11 @@ public static class InstallLocaleResources
         ["Plugins.Payments.Swish.Pay.UsePhone"] = "Send to this number",
         ["Plugins.Payments.Swish.Pay.Retry"] = "Try again",
         ["Plugins.Payments.Swish.Pay.Cancel"] = "Cancel the payment",
+        ["PaymentService.EmptyCart"] = "Your shopping cart is empty.",
+        ["PaymentService.EmptyCartTotal"] = "The order total could not be calculated.",
+        ["PaymentService.OrderInProgress"] = "The order is already being placed.",
+        ["PaymentService.OrderNotPlaced"] = "The order could not be placed.",
+        ["Shopping cart.CheckoutDisabled"] = "Checkout is disabled.",
     };
 
     private static ILocalizationService LocalizationService => EngineContext.Current.Resolve<ILocalizationService>();
