@@ -3,6 +3,10 @@ using MelveVo.Plugin.Payments.SwishPayment.Domain;
 using MelveVo.Plugin.Payments.SwishPayment.Domain.Api;
 using MelveVo.Plugin.Payments.SwishPayment.Helpers;
 using MelveVo.Plugin.Payments.SwishPayment.Services;
+using MelveVo.Plugin.Payments.SwishPayment.Components;
+using MelveVo.Plugin.Payments.SwishPayment.Models;
+using Microsoft.AspNetCore.Mvc.ViewComponents;
+using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
@@ -208,6 +212,11 @@ public class RulesServiceTests
         Assert.Contains(licence.GetTrialPeriodEnd(), await licence.GetMessageAboutLicenceAsync());
         Assert.False(await licence.RenewTrialPeriodAsync());
         Assert.Equal(status, await host.Get<TestDataPlugin>().GetLicenseStatusAsync());
+
+        // past the trial the checkout form shows the licence message instead of the payment form
+        var form = ActivatorUtilities.CreateInstance<SwishPaymentViewComponent>(host.Get<IServiceProvider>());
+        var model = (PaymentInfoModel)((ViewViewComponentResult)await form.InvokeAsync()).ViewData.Model;
+        Assert.Equal(status == LicenseStatus.TrialExpired, model.Warnings.Contains(await licence.GetMessageAboutLicenceAsync()));
     }
 
     private static SwishPaymentRequest Payment(string status, string code, decimal amount, string currency) => new()
