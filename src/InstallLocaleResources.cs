@@ -181,7 +181,7 @@ public static class InstallLocaleResources
 
     public static async Task InstallAsync() => await LocalizationService.AddOrUpdateLocaleResourceAsync(Resources);
 
-    public static async Task UpdateAsync() => await LocalizationService.AddOrUpdateLocaleResourceAsync(Resources);
+    public static Task UpdateAsync() => InstallAsync();
 
     /// <summary>
     /// Removes the plugin's resources whose keys start with the prefix ("*" removes them all)

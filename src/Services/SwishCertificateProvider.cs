@@ -77,12 +77,12 @@ public class SwishCertificateProvider : ISwishCertificateProvider
 
     public HttpClient GetClient(SwishPaymentSettings settings, ProxySettings proxySettings)
     {
-        var certificates = Load(settings);
         var path = ResolvePath(settings);
         var key = $"{path}|{_keyStorage.GetValueOrDefault(path)}|{proxySettings?.Enabled}|{proxySettings?.Address}|{proxySettings?.Port}";
 
         return _clients.GetOrAdd(key, _ =>
         {
+            var certificates = Load(settings);
             var leaf = certificates.FirstOrDefault(c => c.HasPrivateKey)
                 ?? throw new SwishException("The Swish certificate has no private key.");
             var chain = new X509Certificate2Collection(certificates.Where(c => c != leaf).ToArray());

@@ -299,12 +299,9 @@ namespace Nop.Services.Payments
 
 namespace Nop.Services.Orders
 {
-    public class PlaceOrderResult
+    public class PlaceOrderResult : PaymentResultBase
     {
-        public IList<string> Errors { get; set; } = new List<string>();
-        public bool Success => !Errors.Any();
         public Order PlacedOrder { get; set; }
-        public void AddError(string error) => Errors.Add(error);
     }
 
     public interface IShoppingCartService
