@@ -128,16 +128,29 @@ public sealed class JobsCheckoutTests(StoreFixture store) : IDisposable
     }
 
     [Fact]
-    public async Task Cancel_leaves_the_order_unpaid_with_a_note()
+    public async Task Cancel_leaves_the_order_unpaid_with_a_note_then_retry_from_its_page_pays_it()
     {
         await store.ConfigureAsync();
         var pay = await _shopper.PlaceOrderAsync();
         var page = await _shopper.PostAsync(Find(pay, "action=\"([^\"]+CancelHandler[^\"]+)"));
         Assert.Contains("<li>The Swish payment was cancelled.</li>", page);
 
-        var order = await store.Admin.GetAsync(Find(page, "<a href=\"(/orderdetails/\\d+)\""));
+        var orderUrl = Find(page, "<a href=\"(/orderdetails/\\d+)\"");
+        var order = await store.Admin.GetAsync(orderUrl);
         Assert.Contains("id=\"payment-status\">Pending<", order);
         Assert.Contains("(cancelled by customer); Swish status CANCELLED.", order);
+        Assert.DoesNotContain("id=\"repost-payment\"", order);
+
+        // "Retry payment" is offered to the order's customer only while the plug-in redirects (order placed before payment)
+        await store.ConfigureAsync(CreateOrderMode.AfterPayment);
+        Assert.DoesNotContain("id=\"repost-payment\"", await _shopper.GetAsync(orderUrl));
+        await store.ConfigureAsync();
+        var repaid = await _shopper.PostAsync(Find(await _shopper.GetAsync(orderUrl), "action=\"([^\"]+)\"><button type=\"submit\" id=\"repost-payment\""));
+        Assert.NotEqual(Find(pay, "[?;]v=([0-9A-F]{32})"), Find(repaid, "[?;]v=([0-9A-F]{32})"));
+        var paid = await _shopper.GetAsync(Text(await _shopper.WaitForStatusAsync(repaid), "redirectUrl"));
+        Assert.EndsWith(orderUrl, _shopper.Url);
+        Assert.Contains(Paid, paid);
+        Assert.DoesNotContain("id=\"repost-payment\"", paid);
     }
 
     [Fact]
@@ -174,11 +187,12 @@ public sealed class JobsCheckoutTests(StoreFixture store) : IDisposable
     public async Task Refund_partial_and_full_with_the_callback_note()
     {
         await store.ConfigureAsync();
-        foreach (var (amount, refunded, status) in new[] { ("50", "50.00", "PartiallyRefunded"), ("", "199.00", "Refunded") })
+        foreach (var (amount, refunded, status) in new[] { ("50", "50.00", "PartiallyRefunded"), (null, "199.00", "Refunded") })
         {
             var id = OrderId(await _shopper.PlaceOrderAsync());
             await store.Admin.WaitForAsync($"/orderdetails/{id}", Paid);
-            var page = await store.Admin.PostAsync($"/admin/order/{id}/refund", ("amount", amount));
+            Assert.Contains("notification-error\">The refund amount must be a number above zero.<", await store.Admin.PostAsync($"/admin/order/{id}/refund", ("amount", "abc")));
+            var page = await store.Admin.PostAsync($"/admin/order/{id}/refund", amount == null ? [] : [("amount", amount)]);
             Assert.Contains("notification-success\">Refunded<", page);
             Assert.Contains($"id=\"payment-status\">{status}<", page);
 

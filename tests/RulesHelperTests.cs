@@ -33,6 +33,7 @@ public class RulesHelperTests
     [InlineData("a_b/c\\d–e", "a-b-c-d-e")]
     [InlineData("Blåbär: 2 st!", "Blåbär: 2 st!")]
     [InlineData("line1\n\tline2", "line1 line2")]
+    [InlineData("Tack för ordern 😊", "Tack för ordern")]
     [InlineData("###", null)]
     [InlineData(" \t ", null)]
     [InlineData("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa bbbb", "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa")]

@@ -38,7 +38,7 @@ public static class SwishTextHelper
             {
                 sb.Append(' ');
             }
-            else
+            else if (!char.IsSurrogate(c))
             {
                 // Try to keep the base character (e.g. é -> e)
                 var basic = c.ToString().Normalize(NormalizationForm.FormD);

@@ -260,6 +260,7 @@ namespace Nop.Services.Payments
         Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart, string paymentMethodSystemName);
         string SerializeCustomValues(ProcessPaymentRequest request);
         Dictionary<string, object> DeserializeCustomValues(Order order);
+        Task<bool> CanRePostProcessPaymentAsync(Order order);
     }
 
     public class PaymentService : IPaymentService
@@ -293,6 +294,17 @@ namespace Nop.Services.Payments
                 return new Dictionary<string, object>();
             return XElement.Parse(order.CustomValuesXml).Elements("Value")
                 .ToDictionary(e => (string)e.Attribute("Key"), e => (object)e.Value);
+        }
+
+        // a pending order of a redirection method may be paid again from its page, when the method allows it
+        public async Task<bool> CanRePostProcessPaymentAsync(Order order)
+        {
+            var paymentMethod = await _paymentPluginManager.LoadPluginBySystemNameAsync(order.PaymentMethodSystemName);
+            if (paymentMethod?.PaymentMethodType != PaymentMethodType.Redirection)
+                return false;
+            if (order.Deleted || order.OrderStatus == OrderStatus.Cancelled || order.PaymentStatus != PaymentStatus.Pending)
+                return false;
+            return await paymentMethod.CanRePostProcessPaymentAsync(order);
         }
     }
 }

@@ -52,6 +52,12 @@ public class AdminController(IPermissionService permissionService, IPluginServic
     public async Task<IActionResult> Refund(int id, decimal? amount)
     {
         var order = await orderService.GetOrderByIdAsync(id);
+        // only the "Refund" button sends no amount: a partial refund's amount must be a number above zero
+        if (Request.Form.ContainsKey("amount") && !(amount > 0))
+        {
+            notificationService.ErrorNotification("The refund amount must be a number above zero.");
+            return RedirectToRoute("OrderDetails", new { orderId = id });
+        }
         var errors = amount > 0 ? await orderProcessingService.PartiallyRefundAsync(order, amount.Value) : await orderProcessingService.RefundAsync(order);
         Notify(errors);
         if (!errors.Any())

@@ -6,11 +6,13 @@ using Nop.Core.Domain.Orders;
 using Nop.Services.Catalog;
 using Nop.Services.Customers;
 using Nop.Services.Orders;
+using Nop.Services.Payments;
 
 namespace Nop.Web.Controllers;
 
 public class StoreController(IWorkContext workContext, IStoreContext storeContext, IProductService productService,
-    IShoppingCartService shoppingCartService, IOrderService orderService, ICustomerService customerService) : StoreControllerBase
+    IShoppingCartService shoppingCartService, IOrderService orderService, ICustomerService customerService,
+    IPaymentService paymentService, IPaymentPluginManager paymentPluginManager) : StoreControllerBase
 {
     [HttpGet("", Name = "Homepage")]
     public async Task<IActionResult> Home()
@@ -79,6 +81,23 @@ public class StoreController(IWorkContext workContext, IStoreContext storeContex
             return Challenge();
         ViewBag.Items = await orderService.GetOrderItemsAsync(order.Id);
         ViewBag.Notes = await orderService.GetOrderNotesByOrderIdAsync(order.Id, isAdmin ? null : true);
+        ViewBag.CanRePostPayment = order.CustomerId == customer.Id && await paymentService.CanRePostProcessPaymentAsync(order);
         return View(order);
+    }
+
+    // "Retry payment": the order's own customer pays a pending order again through its payment method's redirect
+    [HttpPost("orderdetails/{orderId:int}/repostpayment")]
+    public async Task<IActionResult> RePostPayment(int orderId)
+    {
+        var order = await orderService.GetOrderByIdAsync(orderId);
+        if (order == null || order.Deleted || order.CustomerId != (await workContext.GetCurrentCustomerAsync()).Id)
+            return Challenge();
+        if (!await paymentService.CanRePostProcessPaymentAsync(order))
+            return RedirectToRoute("OrderDetails", new { orderId });
+        var method = await paymentPluginManager.LoadPluginBySystemNameAsync(order.PaymentMethodSystemName);
+        await method.PostProcessPaymentAsync(new PostProcessPaymentRequest { Order = order });
+        if (Response.Headers.Location.Count > 0)
+            return new EmptyResult();
+        return RedirectToRoute("OrderDetails", new { orderId });
     }
 }
