@@ -66,7 +66,7 @@ public static class SwishDefaults {
     /// <summary>
     /// Allowed characters for message
     /// </summary>
-    public static string MessageAllowedPattern => @"^[ÀÁÂÃÄÅàáâãäåÈÉÊËèéêëÌÍÎÏìíîïÙÚÛÜùúûüÞþÿŠšÇçŒœŸÿÑñŽžØøÆæß^`´¨~*/©®’«»Ííýý''()_&@£$€-\.,!?+0-9\s]+$";
+    public static string MessageAllowedPattern => @"^[ÀÁÂÃÄÅàáâãäåÈÉÊËèéêëÌÍÎÏìíîïÙÚÛÜùúûüÞþÿŠšÇçŒœŸÿÑñŽžØøÆæß^`´¨~*/©®’«»Ííýý''()_&@£$€\-\.,!?+0-9\s]+$";
 
     /// <summary>
     /// Allowed characters for payer payment reference. Alphanumeric + some symbols

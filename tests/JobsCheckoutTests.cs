@@ -132,8 +132,10 @@ public sealed class JobsCheckoutTests(StoreFixture store) : IDisposable
     {
         await store.ConfigureAsync();
         var pay = await _shopper.PlaceOrderAsync();
+        var payUrl = _shopper.Url;
         var page = await _shopper.PostAsync(Find(pay, "action=\"([^\"]+CancelHandler[^\"]+)"));
         Assert.Contains("<li>The Swish payment was cancelled.</li>", page);
+        Assert.Contains("class=\"swish-error\">The Swish payment was cancelled.", await _shopper.GetAsync(payUrl));
 
         var orderUrl = Find(page, "<a href=\"(/orderdetails/\\d+)\"");
         var order = await store.Admin.GetAsync(orderUrl);

@@ -226,6 +226,8 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 catch (Exception ex)
                 {
                     await _logger.WarningAsync($"Swish cancel: the cancellation request for {pending.Id} could not be completed: {ex.Message}", ex);
+                    if (order == null)
+                        return Redirect(BuildReturnUrl(customerGuid, orderGuid));
                 }
             }
 

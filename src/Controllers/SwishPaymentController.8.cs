@@ -26,7 +26,7 @@ public partial class SwishPaymentController : BasePaymentController
         if (customer is null)
         {
             var message = string.Format(
-                await GetResourceAsync("Plugins.MelveVo.SwishPayment.Message.PayRedirect"),
+                await GetResourceAsync("Swish.Payment.Return.UnknownCustomer"),
                 customerGuid);
             return await BuildErrorViewAsync(message, null, null);
         }

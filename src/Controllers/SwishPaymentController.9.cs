@@ -82,7 +82,8 @@ public partial class SwishPaymentController : BasePaymentController
 		}
 		if (amount <= 0 && order != null)
 		{
-			try { amount = await _swishPaymentManager.OrderTotalInSekAsync(order); } catch { amount = 0m; }
+			try { amount = await _swishPaymentManager.OrderTotalInSekAsync(order); }
+			catch (Exception ex) { await _logger.ErrorAsync($"Swish pay page: the total of order {order.Id} could not be converted to SEK: {ex.Message}", ex); amount = 0m; }
 		}
 
 		var sekCurrency = await _swishPaymentManager.GetSekCurrencyAsync();

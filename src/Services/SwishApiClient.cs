@@ -449,7 +449,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
 
                 return refreshed ?? await GetPaymentRequestAsync(paymentId, settings);
             }
-            catch (SwishException ex) when (ex.HasCode("SwishErrorCodeRefundOrInvalidInput"))
+            catch (SwishException ex) when (ex.IsValidation)
             {
                 // The payment request can no longer be cancelled - return the current state.
                 return await GetPaymentRequestAsync(paymentId, settings);

@@ -75,6 +75,9 @@ public static class SwishStatus
         if (Is(status, Error))
             return ResourceKeyForError(errorCode);
 
+        if (Is(status, Cancelled))
+            return "Swish.Payment.Cancel.Cancelled";
+
         return "MelveVo.Plugin.Payments.SwishPayment.Status.Pending";
     }
 }
