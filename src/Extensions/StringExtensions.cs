@@ -2,7 +2,7 @@ using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 
-namespace MelveVo.Plugin.Payments.SwishPayment.Extentions;
+namespace MelveVo.Plugin.Payments.SwishPayment.Extensions;
 
 public static class StringExtensions
 {
