@@ -38,7 +38,7 @@ public partial class SwishPaymentController : BasePaymentController
         var id = posted?.Id?.Trim();
         var callbackIdentifier = Request.Headers[SwishDefaults.CallbackHeaderName].ToString();
         if (_showDebugInfo)
-            await LogDetailedExceptionAsync($"Вход callback ip={_webHelper.GetCurrentIpAddress()} headers={callbackIdentifier}{Environment.NewLine}{SwishTextHelper.MaskAliases(body)}");
+            await LogDebugAsync($"Вход callback ip={_webHelper.GetCurrentIpAddress()} headers={callbackIdentifier}{Environment.NewLine}{SwishTextHelper.MaskAliases(body)}");
 
         if (!SwishUuid.IsValid(id))
             return Ok();
@@ -62,7 +62,7 @@ public partial class SwishPaymentController : BasePaymentController
             }
             if (order is null && entry is null)
             {
-                await LogDetailedExceptionAsync($"OrderNotFound callback {id} paymentReference {posted.PayeePaymentReference}");
+                await LogDebugAsync($"OrderNotFound callback {id} paymentReference {posted.PayeePaymentReference}");
                 return Ok();
             }
 
@@ -75,7 +75,7 @@ public partial class SwishPaymentController : BasePaymentController
                     return Ok();
                 }
                 if (string.IsNullOrWhiteSpace(callbackIdentifier))
-                    await LogDetailedExceptionAsync($"NoCallbackIdentifier callback {id}");
+                    await LogDebugAsync($"NoCallbackIdentifier callback {id}");
             }
 
             var pending = entry ?? new SwishPendingPayment
@@ -128,12 +128,12 @@ public partial class SwishPaymentController : BasePaymentController
         }
         catch (NoFoundOrderException exc)
         {
-            await LogDetailedExceptionAsync($"NoCreateOrderException {exc.Message}");
+            await LogDebugAsync($"NoCreateOrderException {exc.Message}");
         }
         catch (Exception exc)
         {
             await _logger.ErrorAsync($"Ошибка обработки callback Swish {id}: {exc.Message}", exc);
-            await LogDetailedExceptionAsync($"Исключение callback {exc.Message}");
+            await LogDebugAsync($"Исключение callback {exc.Message}");
         }
 
         return Ok();
@@ -161,7 +161,7 @@ public partial class SwishPaymentController : BasePaymentController
         var id = posted?.Id?.Trim();
         var callbackIdentifier = Request.Headers[SwishDefaults.CallbackHeaderName].ToString();
         if (_showDebugInfo)
-            await LogDetailedExceptionAsync($"Вход callback refund ip={_webHelper.GetCurrentIpAddress()} headers={callbackIdentifier}{Environment.NewLine}{SwishTextHelper.MaskAliases(body)}");
+            await LogDebugAsync($"Вход callback refund ip={_webHelper.GetCurrentIpAddress()} headers={callbackIdentifier}{Environment.NewLine}{SwishTextHelper.MaskAliases(body)}");
 
         if (!SwishUuid.IsValid(id))
             return Ok();
@@ -176,7 +176,7 @@ public partial class SwishPaymentController : BasePaymentController
         catch (Exception exc)
         {
             await _logger.ErrorAsync($"Ошибка обработки callback возврата Swish {id}: {exc.Message}", exc);
-            await LogDetailedExceptionAsync($"Исключение callback refund {exc.Message}");
+            await LogDebugAsync($"Исключение callback refund {exc.Message}");
         }
 
         return Ok();

@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 && _paymentPluginManager.IsPluginActive(swishPaymentProcessor);
         }
 
-        private async Task LogDetailedExceptionAsync(string message)
+        private async Task LogDebugAsync(string message)
         {
             if (_showDebugInfo && _zendatraLogger != null)
                 await _zendatraLogger.LogMessageAsync(message);

@@ -22,7 +22,7 @@ public partial class SwishPaymentController : BasePaymentController
         if (!await IsPaymentMethodEnabledAsync())
             throw new NopException("Access.Denied");
 
-        var (customer, hasEStashIdentity) = await GetCustomerAsync(customerGuid);
+        var (customer, differentCustomer) = await GetCustomerAsync(customerGuid);
         if (customer is null)
         {
             var message = string.Format(
@@ -45,7 +45,7 @@ public partial class SwishPaymentController : BasePaymentController
         {
             if (IsTerminalPaid(existingOrder))
             {
-                if (hasEStashIdentity)
+                if (differentCustomer)
                 {
                     var finalMessage = string.Format(
                         await GetResourceAsync(
@@ -72,12 +72,12 @@ public partial class SwishPaymentController : BasePaymentController
         var isPendingForOrder = pending != null && pending.OrderGuid == orderGuid;
         if (existingOrder is null && !isPendingForOrder)
         {
-            var journalMessage = await GetResourceAsync(
+            var invalidTransactionMessage = await GetResourceAsync(
                 "Plugins.MelveVo.SwishPayment.Message.InvalidTransaction");
             var returnUrl = Url.RouteUrl("ShoppingCart")!;
             var continueButton = await GetResourceAsync(
                 "Plugins.MelveVo.SwishPayment.Message.ContinueButton");
-            return await BuildErrorViewAsync(journalMessage, returnUrl, continueButton);
+            return await BuildErrorViewAsync(invalidTransactionMessage, returnUrl, continueButton);
         }
 
         SwishPaymentRequest? statusResponse = null;
@@ -90,7 +90,7 @@ public partial class SwishPaymentController : BasePaymentController
                     var validationErrors = await _swishPaymentManager.ValidateCheckoutAsync(customer, store);
                     if (validationErrors.Any())
                     {
-                        string? cartUrl = hasEStashIdentity
+                        string? cartUrl = differentCustomer
                             ? null
                             : Url.RouteUrl("ShoppingCart");
                         var cartContinueButton = await GetResourceAsync(
@@ -152,7 +152,7 @@ public partial class SwishPaymentController : BasePaymentController
         }
 
         if (_showDebugInfo)
-            await LogDetailedExceptionAsync(
+            await LogDebugAsync(
                     $"Swish status page for customer {customerGuid}, order {orderGuid}, pending {pending!.Id}, status {payModel.Status}, eCommerce {payModel.IsECommerce}, expires in {payModel.ExpiresInSeconds}");
 
         return await PaymentInfoViewAsync(payModel);

@@ -108,7 +108,7 @@ public partial class SwishPaymentController : BasePaymentController
 
 		if (_showDebugInfo)
 		{
-			await LogDetailedExceptionAsync($"Swish payment page switching customer from {currentCustomer?.Id} to {customer.Id}");
+			await LogDebugAsync($"Swish payment page switching customer from {currentCustomer?.Id} to {customer.Id}");
 		}
 
 		return (customer, true);

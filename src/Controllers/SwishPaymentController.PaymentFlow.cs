@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                     if (confirmed != null && SwishStatus.IsPaid(confirmed.Status))
                     {
                         if (_showDebugInfo)
-                            await LogDetailedExceptionAsync($"StartPayment: request {pending.Id} for order {pending.OrderGuid} " +
+                            await LogDebugAsync($"StartPayment: request {pending.Id} for order {pending.OrderGuid} " +
                                 "is already PAID — redirecting to the confirmation page instead of starting a new payment.");
 
                         return RedirectJson(BuildReturnUrl(customer.CustomerGuid, pending.OrderGuid));
@@ -95,7 +95,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 var payment = await _swishPaymentManager.EnsurePaymentRequestAsync(customer, store, orderGuid, null, payerAlias, false);
 
                 if (_showDebugInfo)
-                    await LogDetailedExceptionAsync($"StartPayment: customer={customer.Id} orderGuid={orderGuid} " +
+                    await LogDebugAsync($"StartPayment: customer={customer.Id} orderGuid={orderGuid} " +
                         $"requestId={payment.Id} reused={(payment.IsECommerce ? "yes" : "no")}");
 
                 return RedirectJson(BuildPayUrl(customer.CustomerGuid, orderGuid));
@@ -180,7 +180,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
             }
             catch (Exception exc)
             {
-                await LogDetailedExceptionAsync($"Payment status check failed for {orderGuid}: {exc.Message}");
+                await LogDebugAsync($"Payment status check failed for {orderGuid}: {exc.Message}");
                 model.Status = SwishStatus.Normalize(pending.LastStatus ?? "PENDING");
                 return Json(model);
             }
@@ -213,7 +213,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                     try { await _swishPaymentManager.CheckPaymentAsync(payment, order); }
                     catch (Exception exc)
                     {
-                        await LogDetailedExceptionAsync($"Could not update order for payment {payment?.Id}, order {order.Id}. {exc.Message}");
+                        await LogDebugAsync($"Could not update order for payment {payment?.Id}, order {order.Id}. {exc.Message}");
                     }
                 }
             }

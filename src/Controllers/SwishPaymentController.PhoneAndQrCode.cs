@@ -38,7 +38,7 @@ public partial class SwishPaymentController : BasePaymentController
         if (!await IsPaymentMethodEnabledAsync())
             return ErrorJson(await GetResourceAsync("Plugins.Payments.Swish.WrongFlow"));
 
-        var customer = (await GetCustomerAsync(customerGuid)).Item1;
+        var customer = (await GetCustomerAsync(customerGuid)).Customer;
         if (customer == null)
             return ErrorJson(string.Format(
                 await GetResourceAsync("Plugins.Payments.Swish.CustomerNotFound"), customerGuid));
@@ -84,7 +84,7 @@ public partial class SwishPaymentController : BasePaymentController
 
             if (_showDebugInfo)
             {
-                await LogDetailedExceptionAsync(
+                await LogDebugAsync(
                     $"[Swish] usePhone | orderGuid={orderGuid} | pending={pending.Id} | ecommerce={(pending.IsECommerce ? "yes" : "no")} | lastStatus='{pending.LastStatus}");
             }
 
@@ -126,7 +126,7 @@ public partial class SwishPaymentController : BasePaymentController
         if (!await IsPaymentMethodEnabledAsync())
             return NotFound();
 
-        var customer = (await GetCustomerAsync(customerGuid)).Item1;
+        var customer = (await GetCustomerAsync(customerGuid)).Customer;
         if (customer == null)
             return NotFound();
 

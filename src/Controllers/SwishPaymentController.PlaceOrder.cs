@@ -91,7 +91,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                                 await HttpContext.Session.SetAsync<ProcessPaymentRequest>(SwishDefaults.OrderPaymentInfoSessionKey, null);
 
                             if (_showDebugInfo)
-                                await LogDetailedExceptionAsync($"[{placeOrderResult.PlacedOrder.Id}: {placeOrderResult.PlacedOrder.CustomOrderNumber}] {orderGuid} = {placeOrderResult.PlacedOrder.OrderTotal}, {payment?.Id}");
+                                await LogDebugAsync($"[{placeOrderResult.PlacedOrder.Id}: {placeOrderResult.PlacedOrder.CustomOrderNumber}] {orderGuid} = {placeOrderResult.PlacedOrder.OrderTotal}, {payment?.Id}");
 
                             return (placeOrderResult.PlacedOrder, errors);
                         }
@@ -117,7 +117,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 sb.AppendLine($"    {error}");
 
             await _logger.ErrorAsync(sb.ToString());
-            await LogDetailedExceptionAsync(sb.ToString());
+            await LogDebugAsync(sb.ToString());
 
             return (null, errors);
         }

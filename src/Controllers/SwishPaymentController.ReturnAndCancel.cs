@@ -19,7 +19,7 @@ using Nop.Web.Framework.Controllers;
 namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 {
     /// <summary>
-    /// The controller handling the post-payment (card return) and order cancellation.
+    /// The controller handling the return from the Swish app and order cancellation.
     /// On the return side, <see cref="ReturnHandler"/> resolves the pending payment, polls Swish for the final status,
     /// settles the order and sends the customer back to the order page or to a terminal page.
     /// </summary>
@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
         #region Actions
 
         /// <summary>
-        /// Handles the return of the customer from the card payment and checks the payment status.
+        /// Handles the return of the customer from the Swish app and checks the payment status.
         /// </summary>
         /// <param name="customerGuid">The GUID of the customer.</param>
         /// <param name="orderGuid">The GUID of the order.</param>
@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
             }
 
             if (_showDebugInfo)
-                await LogDetailedExceptionAsync($"return: customerGuid={customerGuid}, orderGuid={orderGuid}, differentCustomer={differentCustomer}");
+                await LogDebugAsync($"return: customerGuid={customerGuid}, orderGuid={orderGuid}, differentCustomer={differentCustomer}");
 
             var order = await _orderService.GetOrderByGuidAsync(orderGuid);
             if (order != null && (order.Deleted || order.CustomerId != customer.Id))
@@ -115,7 +115,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 
             var status = SwishStatus.Normalize(payment?.Status);
             if (_showDebugInfo)
-                await LogDetailedExceptionAsync($"return: payment={payment?.Id}, status={status}, order={order?.Id}");
+                await LogDebugAsync($"return: payment={payment?.Id}, status={status}, order={order?.Id}");
 
             if (order != null)
             {
@@ -214,7 +214,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
             var storeId = order?.StoreId ?? store.Id;
             var pending = await _swishPaymentManager.GetPendingAsync(customer, storeId);
             if (_showDebugInfo)
-                await LogDetailedExceptionAsync($"cancel: customerGuid={customerGuid}, orderGuid={orderGuid}, order={order?.Id}, pending={pending?.Id}");
+                await LogDebugAsync($"cancel: customerGuid={customerGuid}, orderGuid={orderGuid}, order={order?.Id}, pending={pending?.Id}");
 
             SwishPaymentRequest payment = null;
             if (pending != null && pending.OrderGuid == orderGuid)

@@ -198,7 +198,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 
             if (_showDebugInfo)
             {
-                await LogDetailedExceptionAsync(
+                await LogDebugAsync(
                     "" + order.Id +
                     "" + order.PaymentStatus +
                     "" + order.AuthorizationTransactionId +
