@@ -27,7 +27,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
         await _staticCacheManager.SetAsync(
             ToCacheKey(SwishDefaults.StatusCacheKey, pending.Id.ToUpperInvariant(), 10),
-            JsonConvert.SerializeObject(new SwishPaymentManager.StatusEntry { FetchedUtc = DateTime.UtcNow, Payment = payment }));
+            JsonConvert.SerializeObject(new StatusEntry { FetchedUtc = DateTime.UtcNow, Payment = payment }));
 
         pending.LastStatus = SwishStatus.Normalize(payment?.Status);
         pending.LastErrorCode = payment?.ErrorCode;

@@ -55,16 +55,16 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             if (SwishStatus.IsPaid(normalizedStatus))
             {
                 var noteMarker = $"Swish synchronized payment {payment.Id} as authorization transaction";
-                var orderNotesPendingAreLogged = await _orderService.GetOrderNotesByOrderIdAsync(order.Id);
+                var orderNotes = await _orderService.GetOrderNotesByOrderIdAsync(order.Id);
 
-                if (!orderNotesPendingAreLogged.Any(x => x.Note.Contains(noteMarker, StringComparison.OrdinalIgnoreCase)))
+                if (!orderNotes.Any(x => x.Note.Contains(noteMarker, StringComparison.OrdinalIgnoreCase)))
                     await SaveOrderNoteAsync(order, $"{noteMarker} because order authorization comparison failed: {payment.Amount}, reference: {payment.PaymentReference}, existing authorization transaction: {order.AuthorizationTransactionId}.", true, false);
             }
 
             return;
         }
 
-        var wasOrphanTransaction = false;
+        var orderChanged = false;
 
         // If order authorization is empty, try pending cache to resolve callback code
         if (string.IsNullOrWhiteSpace(order.AuthorizationTransactionId))
@@ -87,7 +87,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
                 order.AuthorizationTransactionCode = pending?.CallbackIdentifier;
             }
 
-            wasOrphanTransaction = true;
+            orderChanged = true;
         }
 
         var oldResult = order.AuthorizationTransactionResult ?? string.Empty;
@@ -96,10 +96,10 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         if (resultChanged)
         {
             order.AuthorizationTransactionResult = transactionResult;
-            wasOrphanTransaction = true;
+            orderChanged = true;
         }
 
-        if (wasOrphanTransaction)
+        if (orderChanged)
             await _orderService.UpdateOrderAsync(order);
 
         if (_showDebugInfo)
@@ -120,7 +120,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
             await SaveOrderNoteAsync(order, sb.ToString(), false, false);
 
-            if (SwishStatus.Is(normalizedStatus, "ERROR") && SwishStatus.IsUncertain(payment.ErrorCode))
+            if (SwishStatus.Is(normalizedStatus, SwishStatus.Error) && SwishStatus.IsUncertain(payment.ErrorCode))
             {
                 var caution = $"Swish returned uncertain error code and the order was automatically flagged as unpaid until manually resolved. Swish payment: {payment.Id}.";
 

@@ -1,5 +1,5 @@
 /*
- * Trims a typed payer alias and hands it to PhoneNumberType, and declares two JSON-mapped records:
+ * Trims a typed payer alias and hands it to NormalizePhoneAsync, and declares two JSON-mapped records:
  * one pairs a payment request with the UTC time it was fetched, the other describes a refund for
  * an order in a store.
  */
@@ -38,7 +38,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
             if (string.IsNullOrWhiteSpace(input))
                 return null;
 
-            // Only trimmed, non-blank input reaches PhoneNumberType, and its result is returned
+            // Only trimmed, non-blank input reaches NormalizePhoneAsync, and its result is returned
             // unchanged.
             return await NormalizePhoneAsync(input, customer);
         }

@@ -222,7 +222,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
                 var canReuse = liveStatus != null
                     && SwishStatus.IsCreated(liveStatus.Status)
                     && DateTime.UtcNow < pending.ExpiresOnUtc
-                    && SameMessage(pending.PayerAlias, payerAlias);
+                    && SameTrimmed(pending.PayerAlias, payerAlias);
 
                 if (!forceNew && canReuse)
                 {

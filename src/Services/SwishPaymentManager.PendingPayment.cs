@@ -43,7 +43,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
     /// <param name="order">Order to link to the payment once created, or <see langword="null"/></param>
     public async Task<SwishPendingPayment> CreatePendingPaymentAsync(SwishPaymentSettings settings,
         decimal amount, string payerAlias, string orderNumber, Guid orderGuid, CreateOrderMode mode,
-        int storeId, Customer customer, Nop.Core.Domain.Orders.Order order)
+        int storeId, Customer customer, Order order)
     {
         EnsureConfigured(settings);
 
@@ -98,7 +98,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             StoreId = storeId,
             CustomerId = customer?.Id ?? 0,
             CustomerGuid = customer?.CustomerGuid ?? Guid.Empty,
-            LastStatus = "CREATED",
+            LastStatus = SwishStatus.Created,
             LastCheckedUtc = now
         };
 
@@ -110,7 +110,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         {
             order = await _orderService.GetOrderByIdAsync(order.Id);
             order.AuthorizationTransactionId = paymentRequestId;
-            order.AuthorizationTransactionResult = "CREATED";
+            order.AuthorizationTransactionResult = SwishStatus.Created;
             order.AuthorizationTransactionCode = request.CallbackIdentifier;
 
             await _orderService.UpdateOrderAsync(order);

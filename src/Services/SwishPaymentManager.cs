@@ -124,7 +124,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
     private static decimal RoundMoney(decimal value)
     {
-        return System.Math.Round(value, 2, MidpointRounding.AwayFromZero);
+        return Math.Round(value, 2, MidpointRounding.AwayFromZero);
     }
 
     private static CacheKey ToCacheKey(string keyFormat, object id, int time)
@@ -132,7 +132,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         return new CacheKey(string.Format(keyFormat, id)) { CacheTime = time };
     }
 
-    private static bool SameMessage(
+    private static bool SameTrimmed(
         string a,
         string b)
     {
@@ -239,7 +239,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             return false;
         }
 
-        if (SameMessage(entry.NotifiedStatusKey, statusKey))
+        if (SameTrimmed(entry.NotifiedStatusKey, statusKey))
         {
             return false;
         }
@@ -303,9 +303,9 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
     public virtual async Task<decimal> ToSekAsync(decimal primaryAmount)
     {
-        Currency fallbackCurrency = await GetPrimaryCurrencyAsync();
-        if (fallbackCurrency != null
-            && SwishStatus.Is(fallbackCurrency.CurrencyCode, SwishDefaults.Currency))
+        Currency primaryCurrency = await GetPrimaryCurrencyAsync();
+        if (primaryCurrency != null
+            && SwishStatus.Is(primaryCurrency.CurrencyCode, SwishDefaults.Currency))
         {
             return RoundMoney(primaryAmount);
         }
@@ -328,9 +328,9 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
     public virtual async Task<decimal> OrderAmountInSekAsync(decimal primaryAmount, Order order)
     {
-        Currency fallbackCurrency = await GetPrimaryCurrencyAsync();
-        if (fallbackCurrency != null
-            && SwishStatus.Is(fallbackCurrency.CurrencyCode, SwishDefaults.Currency))
+        Currency primaryCurrency = await GetPrimaryCurrencyAsync();
+        if (primaryCurrency != null
+            && SwishStatus.Is(primaryCurrency.CurrencyCode, SwishDefaults.Currency))
         {
             return RoundMoney(primaryAmount);
         }
@@ -364,8 +364,7 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             return null;
         }
 
-        decimal total = await ToSekAsync(primaryAmount);
-        return total;
+        return await ToSekAsync(primaryAmount);
     }
 
     public virtual async Task<SwishPendingPayment> GetPendingAsync(Customer customer, int storeId)
