@@ -13,5 +13,5 @@ public static class PluginLog
 
     public const string SwishPaymentViewPath = Folder + "Themes";
 
-    public const string SwishPaymentViewPath_Deafult = Folder + "Views";
+    public const string SwishPaymentDefaultViewPath = Folder + "Views";
 }

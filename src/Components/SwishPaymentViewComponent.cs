@@ -211,22 +211,22 @@ public class SwishPaymentViewComponent : NopViewComponent
         }
 
         // Rendered outside the standard checkout controller → external checkout plugin
-        var routeShipping = "";
+        var controllerName = "";
         try
         {
-            routeShipping = (string)RouteData.Values["Controller"] ?? "";
+            controllerName = (string)RouteData.Values["Controller"] ?? "";
         }
         catch
         {
-            routeShipping = "";
+            controllerName = "";
         }
-        if (!routeShipping.Equals("Checkout", StringComparison.InvariantCultureIgnoreCase))
+        if (!controllerName.Equals("Checkout", StringComparison.InvariantCultureIgnoreCase))
         {
             model.ExternalCheckoutPlugin = true;
         }
 
         if (_showDebugInfo)
-            await LogDebugAsync($"shipping={routeShipping} createMode={settings.CreateOrderMode} startUrl={model.StartPaymentUrl} total={orderTotal} phoneField={settings.ShowPhoneNumberField}");
+            await LogDebugAsync($"controller={controllerName} createMode={settings.CreateOrderMode} startUrl={model.StartPaymentUrl} total={orderTotal} phoneField={settings.ShowPhoneNumberField}");
 
         return View(viewPath, model);
     }

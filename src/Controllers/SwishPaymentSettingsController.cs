@@ -94,7 +94,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
         #region Utilities
 
 
-        private async Task DebugSettings(string message) {
+        private async Task LogDebugAsync(string message) {
             if (_showDebugInfo) await _zendatraLogger.LogMessageAsync(message);
         }
 
@@ -283,8 +283,8 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 }
             }
 
-            var swishSek = await _swishPaymentManager.GetSekCurrencyAsync();
-            if (swishSek is null)
+            var sekCurrency = await _swishPaymentManager.GetSekCurrencyAsync();
+            if (sekCurrency is null)
             {
                 var missingCurrencyMessage = await _localizationService.GetResourceAsync("Plugins.Payments.Swish.MissingSekCurrency");
                 WarningNotification(missingCurrencyMessage);
@@ -443,7 +443,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 var message = await _localizationService.GetResourceAsync("Plugins.Payments.Swish.Certificate.Uploaded");
                 SuccessNotification(string.Format(message, info.CommonName, info.NotAfter?.ToString("yyyy-MM-dd"), relativePath), true);
 
-                await DebugSettings($"UploadCertificate - storeScope : {storeScope}, cert : {uploadCertificateFile.FileName}, key : " +
+                await LogDebugAsync($"UploadCertificate - storeScope : {storeScope}, cert : {uploadCertificateFile.FileName}, key : " +
                     $"{(uploadKeyFile != null ? uploadKeyFile.FileName : "n/a")}, path : {relativePath}, subject : {info.CommonName}, notAfter : {info.NotAfter}, chain : {info.ChainLength}");
             }
             catch (Exception exception)
@@ -488,7 +488,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
                 ErrorNotification(string.Format(failed, message), true);
             }
 
-            await DebugSettings($"TestConnection - storeScope : {storeScope}, env : {SwishEnvironment.GetName(swishPaymentSettings.UseSandbox)}, ok : {ok}, keyStorage : {info.KeyStorage}, notes : {info.KeyStorageNotes} , message : {message}");
+            await LogDebugAsync($"TestConnection - storeScope : {storeScope}, env : {SwishEnvironment.GetName(swishPaymentSettings.UseSandbox)}, ok : {ok}, keyStorage : {info.KeyStorage}, notes : {info.KeyStorageNotes} , message : {message}");
 
             return await Configure();
         }
@@ -535,7 +535,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Controllers
 
             if (!await _testDataPlugin.RenewTrialPeriodAsync()) {
 
-                await DebugSettings(_testDataPlugin.GetDebug());
+                await LogDebugAsync(_testDataPlugin.GetDebug());
 
                 if (_testDataPlugin.HasErrors()) {
                     foreach (var message in _testDataPlugin.GetErrors()) {

@@ -7,22 +7,22 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Helpers;
 
 public class ResolveViewPathHelper
 {
-	public static async Task<string> GetViewPathAsync(string viewname)
+	public static async Task<string> GetViewPathAsync(string viewName)
 	{
-		if (!viewname.EndsWith(".cshtml", StringComparison.InvariantCultureIgnoreCase))
+		if (!viewName.EndsWith(".cshtml", StringComparison.InvariantCultureIgnoreCase))
 		{
-			viewname = viewname + ".cshtml";
+			viewName = viewName + ".cshtml";
 		}
 
-		return await GetThemesPathAsync(viewname);
+		return await GetThemesPathAsync(viewName);
 	}
 
 	public static async Task<string> GetThemesPathAsync(string file)
 	{
 		var currentThemeName = await EngineContext.Current.Resolve<IThemeContext>().GetWorkingThemeNameAsync();
-		var _staticCacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
-		var key = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
-		return await _staticCacheManager.GetAsync(key, () =>
+		var staticCacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
+		var key = staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
+		return await staticCacheManager.GetAsync(key, () =>
 		{
 			var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
 			var viewPath = $"{PluginLog.SwishPaymentViewPath}/{currentThemeName}/{file}";
@@ -31,10 +31,10 @@ public class ResolveViewPathHelper
 				viewPath = $"{PluginLog.SwishPaymentViewPath}/{file}";
 				if (!fileProvider.FileExists(fileProvider.MapPath(viewPath)))
 				{
-					viewPath = $"{PluginLog.SwishPaymentViewPath_Deafult}/{currentThemeName}/{file}";
+					viewPath = $"{PluginLog.SwishPaymentDefaultViewPath}/{currentThemeName}/{file}";
 					if (!fileProvider.FileExists(fileProvider.MapPath(viewPath)))
 					{
-						viewPath = $"{PluginLog.SwishPaymentViewPath_Deafult}/{file}";
+						viewPath = $"{PluginLog.SwishPaymentDefaultViewPath}/{file}";
 					}
 				}
 			}

@@ -250,7 +250,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
         /// Performs a request against the Swish API. Returns the HTTP status code, response body
         /// and Location header. Throws <see cref="SwishException"/> for non-success responses.
         /// </summary>
-        private async Task<SwishApiClient.HttpCallResult> SendAsync(HttpMethod method, string url, object body, string contentType, SwishPaymentSettings settings, bool binary = false, bool allowRetryOn429 = true, int keyStorageRetries = 2)
+        private async Task<HttpCallResult> SendAsync(HttpMethod method, string url, object body, string contentType, SwishPaymentSettings settings, bool binary = false, bool allowRetryOn429 = true, int keyStorageRetries = 2)
         {
             string json = body != null ? JsonConvert.SerializeObject(body, JsonSerializerSettings) : null;
 
@@ -259,7 +259,7 @@ namespace MelveVo.Plugin.Payments.SwishPayment.Services
                 await LogWireCommunicationAsync($"-> {method} {url} environment: {SwishEnvironment.GetName(settings?.UseSandbox ?? true)}{Environment.NewLine}{SwishTextHelper.MaskAliases(json)}");
             }
 
-            var result = new SwishApiClient.HttpCallResult();
+            var result = new HttpCallResult();
             RetryConditionHeaderValue retryAfterHeader = null;
 
             try
