@@ -33,15 +33,15 @@ public partial class SwishPaymentManager : ISwishPaymentManager
         return RefundAsyncCore(refundPaymentRequest);
         async Task<RefundPaymentResult> RefundAsyncCore(RefundPaymentRequest refundPaymentRequest)
         {
-            var pr = new RefundPaymentResult();
+            var result = new RefundPaymentResult();
             //get this payment's order
             var order = refundPaymentRequest.Order;
 
             var settings = await LoadSettingsAsync(order.StoreId);
             if (!SwishUuid.IsPaymentReference(order.CaptureTransactionId))
             {
-                pr.AddError("Refund requires the original Swish payment request id on the order.");
-                return pr;
+                result.AddError("Refund requires the original Swish payment request id on the order.");
+                return result;
             }
 
             try
@@ -49,8 +49,8 @@ public partial class SwishPaymentManager : ISwishPaymentManager
                 var refundAmount = await OrderAmountInSekAsync(refundPaymentRequest.AmountToRefund, order);
                 if (refundAmount < SwishDefaults.MinAmount)
                 {
-                    pr.AddError($"Swish supports the minimum amount {SwishTextHelper.FormatAmount(SwishDefaults.MinAmount)} SEK per transaction");
-                    return pr;
+                    result.AddError($"Swish supports the minimum amount {SwishTextHelper.FormatAmount(SwishDefaults.MinAmount)} SEK per transaction");
+                    return result;
                 }
 
                 EnsureConfigured(settings);
@@ -121,13 +121,13 @@ public partial class SwishPaymentManager : ISwishPaymentManager
 
                     var refundError = $"Swish refund [{location}] {refund.ErrorCode}: {refund.ErrorMessage} {refund.AdditionalInformation}".TrimEnd();
                     await SaveOrderNoteAsync(order, refundError);
-                    pr.AddError(refundError);
-                    return pr;
+                    result.AddError(refundError);
+                    return result;
                 }
 
-                pr.NewPaymentStatus = refundPaymentRequest.IsPartialRefund ? PaymentStatus.PartiallyRefunded : PaymentStatus.Refunded;
+                result.NewPaymentStatus = refundPaymentRequest.IsPartialRefund ? PaymentStatus.PartiallyRefunded : PaymentStatus.Refunded;
                 if (order.OrderTotal == order.RefundedAmount + refundPaymentRequest.AmountToRefund)
-                    pr.NewPaymentStatus = PaymentStatus.Refunded;
+                    result.NewPaymentStatus = PaymentStatus.Refunded;
 
                 refundEntry.Booked = true;
                 await SaveRefundEntryAsync(location, refundEntry);
@@ -156,16 +156,16 @@ public partial class SwishPaymentManager : ISwishPaymentManager
             {
                 if (_showDebugInfo)
                     await LogAsync($"Refund error {order.Id} {ex.Message}");
-                pr.AddError(RefundErrorDetails(ex));
+                result.AddError(RefundErrorDetails(ex));
             }
             catch (Exception ex)
             {
                 if (_showDebugInfo)
                     await LogAsync($"Refund error {order.Id} {ex.Message}");
-                pr.AddError(ex.InnerException != null ? ex.InnerException.Message : ex.Message);
+                result.AddError(ex.InnerException != null ? ex.InnerException.Message : ex.Message);
             }
 
-            return pr;
+            return result;
         }
     }
 }
