@@ -169,11 +169,6 @@ public static class SwishDefaults {
     /// </summary>
     public static int CallbackMaxBodyLength => 64 * 1024;
 
-    /// <summary>
-    /// How long to cache refund entries (minutes)
-    /// </summary>
-    public static int RefundCacheMinutes => 1440;
-
     #endregion
 
     #region Constants
